@@ -458,7 +458,7 @@ namespace AdobeSignVaultApp
 
             }
 
-            string webhookEndpoint = MakeWebhookEndpoint(this.Configuration.WebhookConfiguration.WebhookUrl, this.PermanentVault.GetGUID());
+            string webhookEndpoint = MakeWebhookEndpoint(config.WebhookConfiguration.WebhookUrl, this.PermanentVault.GetGUID());
             yield return new ValidationFinding(
                             ValidationFindingType.Info, // The validation finding type.
                             "WebhookUrl", // Name of the configuration property that is concerned.

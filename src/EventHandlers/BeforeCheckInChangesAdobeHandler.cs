@@ -36,7 +36,7 @@ namespace AdobeSignVaultApp
 
                 // Need to get the StateID from new version because the env only contains the LoadInfo
                 ObjectVersionAndProperties objectVersionAndProperties = env.Vault.ObjectOperations.GetObjectVersionAndProperties(env.ObjVer, false);
-                MFilesAPI.PropertyValue newState = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefWorkflowState);
+                MFilesAPI.PropertyValue newState = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
 
                 if (newState != null && !newState.Value.IsNULL())
                 {
@@ -423,6 +423,10 @@ namespace AdobeSignVaultApp
                             throw new InformationalException("You cannot change the workflow state because the agreement is being edited in Adobe Acrobat Sign. For more information, contact your M-Files administrator.");
                         }
                     }
+                }
+                catch (InformationalException)
+                {
+                    throw;
                 }
                 catch (Exception e)
                 {
@@ -862,7 +866,7 @@ namespace AdobeSignVaultApp
                 switch (NextSecureInt(0, 3))
                 {
                     case 0:
-                        if ((hasUpperCase && hasLowerCase) || length < 6)
+                        if ((hasUpperCase && hasLowerCase) || length < 6 || !hasDigit)
                         {
                             accessCode += Convert.ToChar(NextSecureInt(48, 57)).ToString();
                             hasDigit = true;
@@ -870,7 +874,7 @@ namespace AdobeSignVaultApp
                         }
                         break;
                     case 1:
-                        if ((hasDigit && hasLowerCase) || length < 6)
+                        if ((hasDigit && hasLowerCase) || length < 6 || !hasUpperCase)
                         {
                             accessCode += Convert.ToChar(NextSecureInt(65, 90)).ToString();
                             hasUpperCase = true;
@@ -878,7 +882,7 @@ namespace AdobeSignVaultApp
                         }
                         break;
                     case 2:
-                        if ((hasUpperCase && hasDigit) || length < 6)
+                        if ((hasUpperCase && hasDigit) || length < 6 || !hasLowerCase)
                         {
                             accessCode += Convert.ToChar(NextSecureInt(97, 122)).ToString();
                             hasLowerCase = true;

@@ -820,7 +820,7 @@ namespace AdobeSignVaultApp
 
                     if (agreementEvents == null)
                     {
-                        agreementEvents = agreementsApi.GetEvents(authorization, mfilesAgreement.AgreementInfo.Id, string.IsNullOrWhiteSpace(mfilesAgreement.XApiUser) ? null : "email:" + mfilesAgreement.XApiUser);
+                        agreementEvents = agreementsApi.GetEvents(authorization, mfilesAgreement.AgreementEvent.agreement.id, string.IsNullOrWhiteSpace(mfilesAgreement.XApiUser) ? null : "email:" + mfilesAgreement.XApiUser);
                     }
 
                     // Since we only get the ID and the Status here, we need to get more details in order to check whether this is the correct signer.
@@ -850,14 +850,14 @@ namespace AdobeSignVaultApp
                 bool allowSigningOrderEscalatingFlag = false;
                 if (!signOrderDetectionFailureFlag && VaultApp.AllowAddingRecipients())
                 {
-                    allowSigningOrderEscalatingFlag = signerInfo.Signers.Count(s => s.EmailLwr == signer.EmailLwr && (!string.IsNullOrWhiteSpace(participantSetInfo.Name) ? s.Name == participantSetInfo.Name : true )) == 1;
+                    allowSigningOrderEscalatingFlag = signerInfo.Signers.Count(s => s.EmailLwr == signer?.EmailLwr && (!string.IsNullOrWhiteSpace(participantSetInfo.Name) ? s.Name == participantSetInfo.Name : true )) == 1;
                 }
 
                 if (signOrderDetectionFailureFlag || allowSigningOrderEscalatingFlag)
                 {
                     if (signerInfo.Signers.Count > 0)
                     {
-                        Int32.TryParse(signerInfo.Signers.Where(s => s.EmailLwr == signer.EmailLwr && (!string.IsNullOrWhiteSpace(participantSetInfo.Name) ? s.Name == participantSetInfo.Name : true)).Select(s => s.RoutingOrder).FirstOrDefault() ?? "", out signingOrder);
+                        Int32.TryParse(signerInfo.Signers.Where(s => s.EmailLwr == signer?.EmailLwr && (!string.IsNullOrWhiteSpace(participantSetInfo.Name) ? s.Name == participantSetInfo.Name : true)).Select(s => s.RoutingOrder).FirstOrDefault() ?? "", out signingOrder);
                     }
                 }
                 else
@@ -889,7 +889,7 @@ namespace AdobeSignVaultApp
 
                 DateTime? signedDate = null;
                 string correspondingSigningStatusProp = participantSetInfo.Status.ToString();
-                int latestAdobeSignTrackingProp = signer.signerObjectID ?? -1;
+                int latestAdobeSignTrackingProp = signer?.signerObjectID ?? -1;
                 foreach (var participantInfo in participantSetInfo.MemberInfos)
                 {
                     var changeAble = false;
