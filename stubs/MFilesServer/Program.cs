@@ -1,0 +1,179 @@
+// Stand-in for M-Files Server and M-Files Admin (not the real product): the example host program. It builds a vault from
+// the example vault file, saves the example configuration, installs and starts the vault application with its HTTPS
+// listener, starts the Adobe Acrobat Sign stand-in service, and then takes typed commands from standard input, one per
+// line, as an administrator and the vault's users would act. Type "help" for the commands.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Web;
+using IO.Swagger.Client;
+using MFiles.VAF.Configuration;
+using MFiles.VAF.Configuration.Domain;
+using MFiles.VAF.Configuration.Domain.ClientDirective;
+using MFiles.VAF.Hosting;
+using MFilesAPI;
+
+namespace MFilesServer
+{
+    public static class Program
+    {
+        const string DefaultStubHosts = "api.echosign.com=http://127.0.0.1:5080;tenant.signing-service.example=http://127.0.0.1:5080;" +
+            "webhook-handler.example=http://127.0.0.1:5080;vault.example=https://127.0.0.1:8443";
+
+        const string Usage = "commands: dashboard | command <id> | signin <adobe user email> | config <file> | license <file> | objects | " +
+            "show <object id> | add <title> <file[,file]> [<property alias>=<value>]... | transition <object id> <transition alias> <account> | " +
+            "call <method> [input] | quit";
+
+        // The Document class of the example vault.
+        const int DocumentClass = 1;
+
+        static VaultApplicationHost host;
+        static AuthenticationRequest pendingSignIn;
+
+        public static int Main(string[] args)
+        {
+            string example = Path.Combine(AppContext.BaseDirectory, "example");
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("STUB_HOSTS")))
+            {
+                Environment.SetEnvironmentVariable("STUB_HOSTS", DefaultStubHosts);
+            }
+
+            using var service = AdobeSignService.AdobeSignServiceApp.Start();
+            Vault vault = Vault.LoadFromFile(Path.Combine(example, "vault.json"));
+            new MFiles.VAF.Configuration.Domain.NamedValueKeySource { Namespace = "AdobeSignVaultApp", Key = "Config", Type = MFNamedValueType.MFConfigurationValue }
+                .SaveValue(vault, File.ReadAllText(Path.Combine(example, "configuration.json")));
+            host = new VaultApplicationHost();
+            host.Start(new AdobeSignVaultApp.VaultApplication(), vault);
+            host.StartHttpsListener("https://127.0.0.1:8443");
+            Console.WriteLine($"Vault \"{vault.Name}\" {vault.GetGUID()} is running. {Usage}");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                List<string> words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+                if (words.Count == 0)
+                {
+                    continue;
+                }
+                if (words[0] == "quit")
+                {
+                    break;
+                }
+                try
+                {
+                    Console.WriteLine(Run(words[0], words.Skip(1).ToList()));
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine($"{words[0]} failed: {(e.InnerException ?? e).Message}");
+                }
+            }
+
+            host.Dispose();
+            return 0;
+        }
+
+        static string Run(string command, List<string> a)
+        {
+            Vault vault = host.Vault;
+            switch (command)
+            {
+                case "dashboard":
+                    return Regex.Replace(Regex.Replace(host.GetDashboard(), "<br ?/?>|</p>|</div>|</h\\d>|</li>", "\n"), "<[^>]+>", " ").Replace("&nbsp;", " ");
+                case "command" when a.Count == 1:
+                    return RunCommand(a[0]);
+                case "signin" when a.Count == 1:
+                    return SignIn(a[0]);
+                case "config" when a.Count == 1:
+                    return string.Join("\n", host.SaveConfiguration(File.ReadAllText(a[0])).Select(f => $"{f.Type}: {f.Message}").DefaultIfEmpty("No findings."));
+                case "license" when a.Count == 1:
+                    host.InstallLicense(File.ReadAllText(a[0]));
+                    return "License installed.";
+                case "objects":
+                    return string.Join("\n", vault.ObjectSearchOperations.SearchForObjectsByConditions(new SearchConditions(), MFSearchFlags.MFSearchFlagNone, false)
+                        .Select(o => $"{o.ObjVer.Type}-{o.ObjVer.ID} v{o.ObjVer.Version} {o.Title}"));
+                case "show" when a.Count == 1:
+                    return Show(Object(a[0]));
+                case "add" when a.Count >= 2:
+                    return Show(Add(a[0], a[1].Split(','), a.Skip(2)).ObjVer.ObjID);
+                case "transition" when a.Count == 3:
+                    vault.LogIn(a[2]).MakeStateTransition(Object(a[0]), vault.WorkflowOperations.GetWorkflowStateTransitionIDByAlias(a[1]));
+                    return Show(Object(a[0]));
+                case "call" when a.Count >= 1:
+                    return host.CallExtensionMethod(a[0], a.Count > 1 ? a[1] : "", null);
+                default:
+                    return Usage;
+            }
+        }
+
+        static string RunCommand(string id)
+        {
+            CommandResult result = host.RunCommand(id);
+            pendingSignIn = result.Directives.OfType<AuthenticateUser>().SelectMany(d => d.AuthenticationOptions).LastOrDefault() ?? pendingSignIn;
+            return string.Join("\n", result.Messages
+                .Concat(result.Directives.OfType<AuthenticateUser>().SelectMany(d => d.AuthenticationOptions)
+                    .Select(o => "Sign-in requested: " + string.Join(", ", o.Configuration.Select(c => c.Key + "=" + c.Value))))
+                .Append(result.RefreshRequested ? "Dashboard refreshed." : "Done."));
+        }
+
+        /// <summary>Signs in to Adobe in the browser as the given user and hands the authentication data to the vault, as M-Files Admin and Server do.</summary>
+        static string SignIn(string email)
+        {
+            if (pendingSignIn == null)
+            {
+                return "Run the Authenticate command first.";
+            }
+            Dictionary<string, string> c = pendingSignIn.Configuration;
+            string url = StubHosts.Map(c["AuthorizationEndpoint"]) + "?response_type=code&client_id=" + Uri.EscapeDataString(c.GetValueOrDefault("ClientID", "")) +
+                "&redirect_uri=" + Uri.EscapeDataString(c["RedirectUri"]) + "&scope=" + Uri.EscapeDataString(c["Scope"]) + "&login_email=" + Uri.EscapeDataString(email);
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            HttpResponseMessage response = http.GetAsync(url).Result;
+            if (response.Headers.Location == null)
+            {
+                return $"Sign-in refused: {(int)response.StatusCode} {response.Content.ReadAsStringAsync().Result}";
+            }
+            var query = HttpUtility.ParseQueryString(response.Headers.Location.Query);
+            NamedValues data = new NamedValuesClass();
+            data.set_Value("RefreshToken", "");
+            data.set_Value("AuthorizationToken", query["code"]);
+            data.set_Value("AdditionalQueryParamValues", Newtonsoft.Json.JsonConvert.SerializeObject(new { api_access_point = query["api_access_point"], web_access_point = query["web_access_point"] }));
+            host.Vault.ExtensionAuthenticationOperations.StoreExtensionAuthenticationSpecialCredentials(MFExtensionAuthenticationSpecialUserType.MFExtensionAuthenticationSpecialUserCommon,
+                pendingSignIn.RepositoryId.Trim('{', '}'), new ExtensionAuthenticationResponseClass { ConfigurationName = pendingSignIn.Name, AuthenticationData = data });
+            pendingSignIn = null;
+            return $"Signed in to Adobe Acrobat Sign as {email}.";
+        }
+
+        static ObjID Object(string id) => new ObjID { Type = 0, ID = int.Parse(id) };
+
+        static ObjectVersionAndProperties Add(string title, IEnumerable<string> files, IEnumerable<string> properties)
+        {
+            Vault vault = host.Vault;
+            PropertyValues values = new PropertyValues();
+            void Set(int def, object value) => values.Add(-1, new PropertyValue { PropertyDef = def, TypedValue = { Value = value } });
+            Set(0, title);
+            Set(100, DocumentClass);
+            foreach (string[] p in properties.Select(p => p.Split('=', 2)))
+            {
+                Set(vault.PropertyDefOperations.GetPropertyDefIDByAlias(p[0]), Regex.IsMatch(p[1], "^\\d+(,\\d+)+$") ? p[1].Split(',').Select(int.Parse).ToArray() : p[1]);
+            }
+            SourceObjectFiles sources = new SourceObjectFiles();
+            foreach (string file in files)
+            {
+                sources.AddFile(Path.GetFileNameWithoutExtension(file), Path.GetExtension(file).TrimStart('.'), file);
+            }
+            return vault.ObjectOperations.CreateNewObjectEx(0, values, sources, false);
+        }
+
+        static string Show(ObjID id)
+        {
+            Vault vault = host.Vault;
+            ObjectVersionAndProperties o = vault.ObjectOperations.GetObjectVersionAndProperties(new ObjVer { Type = id.Type, ID = id.ID, Version = -1 });
+            return $"{id.Type}-{id.ID} version {o.ObjVer.Version}\n" +
+                string.Join("\n", o.Properties.Where(p => !p.TypedValue.IsNULL()).Select(p => $"  {vault.PropertyDefOperations.GetPropertyDef(p.PropertyDef).Name}: {p.TypedValue.DisplayValue}")) +
+                "\n" + string.Join("\n", vault.ObjectFileOperations.GetFiles(o.ObjVer).Select(f => $"  file {f.ID}: {f.Title}.{f.Extension} ({f.LogicalSize} bytes)"));
+        }
+    }
+}
