@@ -20,9 +20,6 @@ namespace MFilesServer
 {
     public static class Program
     {
-        const string DefaultStubHosts = "api.echosign.com=http://127.0.0.1:5080;tenant.signing-service.example=http://127.0.0.1:5080;" +
-            "webhook-handler.example=http://127.0.0.1:5080;vault.example=https://127.0.0.1:8443";
-
         const string Usage = "commands: dashboard | command <id> | signin <adobe user email> | config <file> | license <file> | objects | " +
             "show <object id> | add <title> <file[,file]> [<property alias>=<value>]... | transition <object id> <transition alias> <account> | " +
             "call <method> [input] | quit";
@@ -30,67 +27,79 @@ namespace MFilesServer
         // The Document class of the example vault.
         const int DocumentClass = 1;
 
-        static VaultApplicationHost host;
-        static AuthenticationRequest pendingSignIn;
+                static AuthenticationRequest pendingSignIn;
+
+        // STUB_HOSTS as the process got it; when it is not set, the addresses this host binds are used.
+        static readonly string GivenStubHosts = Environment.GetEnvironmentVariable("STUB_HOSTS");
+
+        public static VaultApplicationHost Host { get; private set; }
+        public static Microsoft.AspNetCore.Builder.WebApplication Service { get; private set; }
 
         public static int Main(string[] args)
         {
-            string example = Path.Combine(AppContext.BaseDirectory, "example");
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("STUB_HOSTS")))
-            {
-                Environment.SetEnvironmentVariable("STUB_HOSTS", DefaultStubHosts);
-            }
-
-            using var service = AdobeSignService.AdobeSignServiceApp.Start();
-            Vault vault = Vault.LoadFromFile(Path.Combine(example, "vault.json"));
-            new MFiles.VAF.Configuration.Domain.NamedValueKeySource { Namespace = "AdobeSignVaultApp", Key = "Config", Type = MFNamedValueType.MFConfigurationValue }
-                .SaveValue(vault, File.ReadAllText(Path.Combine(example, "configuration.json")));
-            host = new VaultApplicationHost();
-            host.Start(new AdobeSignVaultApp.VaultApplication(), vault);
-            host.StartHttpsListener("https://127.0.0.1:8443");
-            Console.WriteLine($"Vault \"{vault.Name}\" {vault.GetGUID()} is running. {Usage}");
-
+            Start();
+            Console.WriteLine($"Vault \"{Host.Vault.Name}\" {Host.Vault.GetGUID()} is running. {Usage}");
             string line;
-            while ((line = Console.ReadLine()) != null)
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                List<string> words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
-                if (words.Count == 0)
-                {
-                    continue;
-                }
-                if (words[0] == "quit")
-                {
-                    break;
-                }
-                try
-                {
-                    Console.WriteLine(Run(words[0], words.Skip(1).ToList()));
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine($"{words[0]} failed: {(e.InnerException ?? e).Message}");
-                }
+                Console.WriteLine(Execute(line));
             }
-
-            host.Dispose();
+            Stop();
             return 0;
+        }
+
+        /// <summary>Starts the Adobe Acrobat Sign stand-in service and the vault with the application; port 0 takes a free port.</summary>
+        public static void Start(string serviceUrl = "http://127.0.0.1:5080", string httpsUrl = "https://127.0.0.1:8443")
+        {
+            string example = Path.Combine(AppContext.BaseDirectory, "example");
+            Service = AdobeSignService.AdobeSignServiceApp.Start(serviceUrl);
+            serviceUrl = Service.Urls.First();
+            Vault vault = Vault.LoadFromFile(Path.Combine(example, "vault.json"));
+            new NamedValueKeySource { Namespace = "AdobeSignVaultApp", Key = "Config", Type = MFNamedValueType.MFConfigurationValue }
+                .SaveValue(vault, File.ReadAllText(Path.Combine(example, "configuration.json")).Replace("http://127.0.0.1:5080", serviceUrl));
+            Host = new VaultApplicationHost();
+            Host.Start(new AdobeSignVaultApp.VaultApplication(), vault);
+            Host.StartHttpsListener(httpsUrl);
+            Environment.SetEnvironmentVariable("STUB_HOSTS", GivenStubHosts ?? $"api.echosign.com={serviceUrl};tenant.signing-service.example={serviceUrl};" +
+                $"webhook-handler.example={serviceUrl};vault.example={Host.HttpsUrl}");
+            pendingSignIn = null;
+        }
+
+        public static void Stop()
+        {
+            Host.Dispose();
+            Service.StopAsync().Wait();
+        }
+
+        /// <summary>Runs one typed command and returns what it shows.</summary>
+        public static string Execute(string line)
+        {
+            List<string> words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
+            try
+            {
+                return words.Count == 0 ? "" : Run(words[0], words.Skip(1).ToList());
+            }
+            catch (Exception e)
+            {
+                return $"{words[0]} failed: {(e.InnerException ?? e).Message}";
+            }
         }
 
         static string Run(string command, List<string> a)
         {
-            Vault vault = host.Vault;
+            Vault vault = Host.Vault;
             switch (command)
             {
                 case "dashboard":
-                    return Regex.Replace(Regex.Replace(host.GetDashboard(), "<br ?/?>|</p>|</div>|</h\\d>|</li>", "\n"), "<[^>]+>", " ").Replace("&nbsp;", " ");
+                    return Regex.Replace(Regex.Replace(Host.GetDashboard(), "<br ?/?>|</p>|</div>|</h\\d>|</li>", "\n"), "<[^>]+>", " ").Replace("&nbsp;", " ");
                 case "command" when a.Count == 1:
                     return RunCommand(a[0]);
                 case "signin" when a.Count == 1:
                     return SignIn(a[0]);
                 case "config" when a.Count == 1:
-                    return string.Join("\n", host.SaveConfiguration(File.ReadAllText(a[0])).Select(f => $"{f.Type}: {f.Message}").DefaultIfEmpty("No findings."));
+                    return string.Join("\n", Host.SaveConfiguration(File.ReadAllText(a[0])).Select(f => $"{f.Type}: {f.Message}").DefaultIfEmpty("No findings."));
                 case "license" when a.Count == 1:
-                    host.InstallLicense(File.ReadAllText(a[0]));
+                    Host.InstallLicense(File.ReadAllText(a[0]));
                     return "License installed.";
                 case "objects":
                     return string.Join("\n", vault.ObjectSearchOperations.SearchForObjectsByConditions(new SearchConditions(), MFSearchFlags.MFSearchFlagNone, false)
@@ -103,7 +112,7 @@ namespace MFilesServer
                     vault.LogIn(a[2]).MakeStateTransition(Object(a[0]), vault.WorkflowOperations.GetWorkflowStateTransitionIDByAlias(a[1]));
                     return Show(Object(a[0]));
                 case "call" when a.Count >= 1:
-                    return host.CallExtensionMethod(a[0], a.Count > 1 ? a[1] : "", null);
+                    return Host.CallExtensionMethod(a[0], a.Count > 1 ? a[1] : "", null);
                 default:
                     return Usage;
             }
@@ -111,7 +120,7 @@ namespace MFilesServer
 
         static string RunCommand(string id)
         {
-            CommandResult result = host.RunCommand(id);
+            CommandResult result = Host.RunCommand(id);
             pendingSignIn = result.Directives.OfType<AuthenticateUser>().SelectMany(d => d.AuthenticationOptions).LastOrDefault() ?? pendingSignIn;
             return string.Join("\n", result.Messages
                 .Concat(result.Directives.OfType<AuthenticateUser>().SelectMany(d => d.AuthenticationOptions)
@@ -140,7 +149,7 @@ namespace MFilesServer
             data.set_Value("RefreshToken", "");
             data.set_Value("AuthorizationToken", query["code"]);
             data.set_Value("AdditionalQueryParamValues", Newtonsoft.Json.JsonConvert.SerializeObject(new { api_access_point = query["api_access_point"], web_access_point = query["web_access_point"] }));
-            host.Vault.ExtensionAuthenticationOperations.StoreExtensionAuthenticationSpecialCredentials(MFExtensionAuthenticationSpecialUserType.MFExtensionAuthenticationSpecialUserCommon,
+            Host.Vault.ExtensionAuthenticationOperations.StoreExtensionAuthenticationSpecialCredentials(MFExtensionAuthenticationSpecialUserType.MFExtensionAuthenticationSpecialUserCommon,
                 pendingSignIn.RepositoryId.Trim('{', '}'), new ExtensionAuthenticationResponseClass { ConfigurationName = pendingSignIn.Name, AuthenticationData = data });
             pendingSignIn = null;
             return $"Signed in to Adobe Acrobat Sign as {email}.";
@@ -150,7 +159,7 @@ namespace MFilesServer
 
         static ObjectVersionAndProperties Add(string title, IEnumerable<string> files, IEnumerable<string> properties)
         {
-            Vault vault = host.Vault;
+            Vault vault = Host.Vault;
             PropertyValues values = new PropertyValues();
             void Set(int def, object value) => values.Add(-1, new PropertyValue { PropertyDef = def, TypedValue = { Value = value } });
             Set(0, title);
@@ -169,7 +178,7 @@ namespace MFilesServer
 
         static string Show(ObjID id)
         {
-            Vault vault = host.Vault;
+            Vault vault = Host.Vault;
             ObjectVersionAndProperties o = vault.ObjectOperations.GetObjectVersionAndProperties(new ObjVer { Type = id.Type, ID = id.ID, Version = -1 });
             return $"{id.Type}-{id.ID} version {o.ObjVer.Version}\n" +
                 string.Join("\n", o.Properties.Where(p => !p.TypedValue.IsNULL()).Select(p => $"  {vault.PropertyDefOperations.GetPropertyDef(p.PropertyDef).Name}: {p.TypedValue.DisplayValue}")) +

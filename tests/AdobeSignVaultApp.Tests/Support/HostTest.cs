@@ -1,0 +1,57 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using MFilesServer;
+using Xunit;
+
+// The host program, the service and STUB_HOSTS are one per process: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AdobeSignVaultApp.Tests.Support
+{
+    /// <summary>
+    /// Starts the example host program (vault, application, HTTPS listener) and the Adobe Acrobat Sign stand-in service on
+    /// free loopback ports for each test, and drives them with the host's typed commands.
+    /// </summary>
+    public abstract class HostTest : IDisposable
+    {
+        protected HostTest()
+        {
+            Program.Start("http://127.0.0.1:0", "https://127.0.0.1:0");
+        }
+
+        protected VaultApplication App => (VaultApplication)Program.Host.Application;
+
+        protected MFilesAPI.Vault Vault => Program.Host.Vault;
+
+        protected string ServiceUrl => Program.Service.Urls.First();
+
+        protected static string Run(string line) => Program.Execute(line);
+
+        /// <summary>Authenticates the common user as the given Adobe user and registers the webhook.</summary>
+        protected static void SignIn(string email = "alice@example.com", bool registerWebhook = true)
+        {
+            Run("command cmdButtonCommand__Authenticate");
+            Assert.Contains("Signed in", Run("signin " + email));
+            if (registerWebhook)
+            {
+                Assert.Contains("registered successfully", Run("command cmdButtonCommand__CreateWebhook"));
+            }
+        }
+
+        /// <summary>Calls one of the service's own control endpoints (a participant's or the sender's action in Adobe).</summary>
+        protected string Control(string path)
+        {
+            using HttpClient http = new HttpClient();
+            HttpResponseMessage response = http.PostAsync(ServiceUrl + "/control/" + path, null).Result;
+            string body = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.IsSuccessStatusCode, body);
+            return body;
+        }
+
+        public void Dispose()
+        {
+            Program.Stop();
+        }
+    }
+}
