@@ -100,7 +100,7 @@ namespace MFilesServer
                     return string.Join("\n", Host.SaveConfiguration(File.ReadAllText(a[0])).Select(f => $"{f.Type}: {f.Message}").DefaultIfEmpty("No findings."));
                 case "license" when a.Count == 1:
                     Host.InstallLicense(File.ReadAllText(a[0]));
-                    return "License installed.";
+                    return $"License status: {((AdobeSignVaultApp.VaultApplication)Host.Application).License.LicenseStatus}.";
                 case "objects":
                     return string.Join("\n", vault.ObjectSearchOperations.SearchForObjectsByConditions(new SearchConditions(), MFSearchFlags.MFSearchFlagNone, false)
                         .Select(o => $"{o.ObjVer.Type}-{o.ObjVer.ID} v{o.ObjVer.Version} {o.Title}"));

@@ -115,8 +115,11 @@ namespace MFiles.VAF.AppTasks
 
         public string ServerId { get; } = Guid.NewGuid().ToString();
 
-        public string AddTask(Vault vault, string queueId, string taskType, TaskDirective directive = null, DateTime? activationTimestamp = null) =>
-            Enqueue(queueId, taskType, JsonConvert.SerializeObject(directive ?? new TaskDirective()), activationTimestamp, false);
+        public string AddTask(Vault vault, string queueId, string taskType, TaskDirective directive = null, DateTime? activationTimestamp = null)
+        {
+            logger.Info($"Task {queueId}/{taskType} queued for {activationTimestamp?.ToLocalTime() ?? DateTime.Now:yyyy-MM-dd HH:mm:ss}.");
+            return Enqueue(queueId, taskType, JsonConvert.SerializeObject(directive ?? new TaskDirective()), activationTimestamp, false);
+        }
 
         public void CancelWaitingTask(Vault vault, string taskId)
         {

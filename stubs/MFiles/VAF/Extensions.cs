@@ -9,6 +9,7 @@ using MFiles.VAF.Configuration;
 using MFiles.VAF.Configuration.AdminConfigurations;
 using MFiles.VAF.Configuration.Domain.Dashboards;
 using MFiles.VAF.Configuration.Interfaces.Domain;
+using MFiles.VAF.Configuration.Logging;
 using MFiles.VAF.Hosting;
 using MFilesAPI;
 using Newtonsoft.Json;
@@ -39,8 +40,13 @@ namespace MFiles.VAF.Extensions
             return config;
         }
 
-        /// <summary>True when the current configuration has no Error finding.</summary>
-        public bool IsValid(Vault vault) => Validate(vault, Configuration).All(f => f.Type != ValidationFindingType.Error);
+        /// <summary>True when the current configuration has no Error finding; the result and the errors are logged.</summary>
+        public bool IsValid(Vault vault)
+        {
+            List<ValidationFinding> errors = Validate(vault, Configuration).Where(f => f.Type == ValidationFindingType.Error).ToList();
+            LogManager.GetLogger(GetType()).Info($"The configuration is {(errors.Count == 0 ? "valid." : "not valid: " + string.Join(" ", errors.Select(e => e.Message)))}");
+            return errors.Count == 0;
+        }
 
         protected virtual IEnumerable<ValidationFinding> CustomValidation(Vault vault, TConfig config) => Enumerable.Empty<ValidationFinding>();
 
