@@ -1,7 +1,10 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using MFiles.VAF.Configuration.Logging;
 using MFilesServer;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // The host program, the service and STUB_HOSTS are one per process: the tests run one at a time.
@@ -27,6 +30,31 @@ namespace AdobeSignVaultApp.Tests.Support
         protected string ServiceUrl => Program.Service.Urls.First();
 
         protected static string Run(string line) => Program.Execute(line);
+
+        // The length of the log file before this test's host started (field initializers run before the constructor).
+        private readonly long logStart = File.Exists(LogManager.LogFilePath) ? new FileInfo(LogManager.LogFilePath).Length : 0;
+
+        /// <summary>What the runtime and the application logged since this test began.</summary>
+        protected string Log()
+        {
+            using var stream = new FileStream(LogManager.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = logStart };
+            return new StreamReader(stream).ReadToEnd();
+        }
+
+        /// <summary>The example configuration as the host saved it at the start (partner URLs pointing at this test's service).</summary>
+        protected JObject ExampleConfiguration() => JObject.Parse(
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "example", "configuration.json")).Replace("http://127.0.0.1:5080", ServiceUrl));
+
+        /// <summary>Saves the example configuration with the given edit through the host's config command; returns the findings it printed.</summary>
+        protected string Configure(Action<JObject> edit)
+        {
+            JObject configuration = ExampleConfiguration();
+            edit(configuration);
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, configuration.ToString());
+            try { return Run($"config \"{file}\""); }
+            finally { File.Delete(file); }
+        }
 
         /// <summary>Authenticates the common user as the given Adobe user and registers the webhook.</summary>
         protected static void SignIn(string email = "alice@example.com", bool registerWebhook = true)
