@@ -81,7 +81,9 @@ namespace MFilesServer
             }
             catch (Exception e)
             {
-                return $"{words[0]} failed: {(e.InnerException ?? e).Message}";
+                // The message the code gave, out of the wrappers of tasks and reflection.
+                while ((e is AggregateException || e is System.Reflection.TargetInvocationException) && e.InnerException != null) e = e.InnerException;
+                return $"{words[0]} failed: {e.Message}";
             }
         }
 
