@@ -49,6 +49,19 @@ namespace AdobeSignVaultApp.Tests.Support
             return body;
         }
 
+        /// <summary>Shows the object until the text appears (webhook events arrive in the background), at most 15 s.</summary>
+        protected static string WaitFor(string objectId, string text)
+        {
+            string shown = Run("show " + objectId);
+            for (int i = 0; i < 75 && !shown.Contains(text); i++)
+            {
+                System.Threading.Thread.Sleep(200);
+                shown = Run("show " + objectId);
+            }
+            Assert.Contains(text, shown);
+            return shown;
+        }
+
         public void Dispose()
         {
             Program.Stop();
