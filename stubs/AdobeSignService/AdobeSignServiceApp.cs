@@ -483,7 +483,7 @@ namespace AdobeSignService
                 set.Status = "FAILED";
                 a.Status = "CANCELLED";
                 Event(a, "REJECTED", m, m.Email, Q(c, "comment"), "Document declined by " + m.Email);
-                Notify(a, "AGREEMENT_REJECTED", m.Email, m);
+                Notify(a, "AGREEMENT_REJECTED", m.Email, m, Q(c, "comment"));
             }
             return null;
         }

@@ -90,7 +90,7 @@ namespace AdobeSignService
         }
 
         // Queues an agreement event for every webhook that covers the agreement (Adobe sends them in the background).
-        void Notify(Agreement a, string evt, string actor, Member participant)
+        void Notify(Agreement a, string evt, string actor, Member participant, string response = null)
         {
             foreach (Webhook w in webhooks.Values.Where(w => Sees(a.Sender, w)))
             {
@@ -101,7 +101,7 @@ namespace AdobeSignService
                     actingUserEmail = actor, initiatingUserEmail = a.Sender.Email,
                     agreement = new
                     {
-                        id = a.Id, name = a.Name, status = a.Status, createdDate = a.Created, message = a.Message, senderEmail = a.Sender.Email,
+                        id = a.Id, name = a.Name, status = a.Status, createdDate = a.Created, message = response ?? a.Message, senderEmail = a.Sender.Email,
                         signatureType = a.SignatureType, externalId = a.ExternalId == null ? null : new { id = a.ExternalId }
                     }
                 }, J);

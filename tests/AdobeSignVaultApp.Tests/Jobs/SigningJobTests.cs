@@ -32,25 +32,6 @@ namespace AdobeSignVaultApp.Tests.Jobs
             Vault.ObjectPropertyOperations.GetProperties(new MFilesAPI.ObjVer { Type = 0, ID = int.Parse(id) })
                 .GetProperty(Vault.PropertyDefOperations.GetPropertyDefIDByAlias(alias))?.TypedValue.DisplayValue;
 
-        /// <summary>Lets the start-up licence check run first, then opens the licence gate.</summary>
-        protected void Licensed()
-        {
-            Program.Host.RunDueTasks();
-            App.IsLicenseValid = true;
-        }
-
-        /// <summary>Saves the example configuration with a change, as with the host's config command.</summary>
-        protected string Config(Action<JObject> change)
-        {
-            JObject c = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "example", "configuration.json")).Replace("http://127.0.0.1:5080", ServiceUrl));
-            change(c);
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, c.ToString());
-            string findings = Run("config " + file);
-            Program.Host.RunDueTasks();
-            return findings;
-        }
-
         /// <summary>GET from the service's Adobe Sign API as the common user.</summary>
         protected JObject Adobe(string path)
         {
@@ -66,7 +47,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
         public void SendsForSigning()
         {
             SignIn();
-            Licensed();
+            BehindLicenceCheck();
             string d = Add(Files("Service Agreement,Price Appendix"),
                 "PD.AdobeSign.Signers=1 PD.AdobeSign.Approvers=2 \"PD.AdobeSign.RestrictedFiles=Price Appendix.pdf\" PD.AdobeSign.CC=erin@example.com");
 
@@ -96,7 +77,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
         public void SendsForEditingThenForSigning()
         {
             SignIn(registerWebhook: false);
-            Licensed();
+            BehindLicenceCheck();
 
             Assert.Contains("State: Editing", Transition("1", "UnsignedToEditing"));
             Assert.Equal("DRAFT", Prop("1", "PD.AdobeSign.Status"));
@@ -114,7 +95,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
         public void CancelsSigningAndEditing()
         {
             SignIn(registerWebhook: false);
-            Licensed();
+            BehindLicenceCheck();
             string sent = Add(Files("Service Agreement"), "PD.AdobeSign.Signers=1 \"PD.AdobeSign.CancelMessage=Wrong price\"");
             Transition(sent, "UnsignedToSent");
             Transition("1", "UnsignedToEditing");
@@ -134,7 +115,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
         [Fact]
         public void RefusesSendingWithoutQuota()
         {
-            Config(c =>
+            Configure(c =>
             {
                 c["EnableAdobeOEM"] = true;
                 c["AdobeOEMConfiguration"]["Email"] = "partner@example.com";
@@ -145,7 +126,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
             });
             Run("command cmdButtonCommand__EnableAdobeSignOEM");
             SignIn("partner@example.com", false);
-            Licensed();
+            BehindLicenceCheck();
 
             // Usage reported for the channel account's subscription (10 agreements): the 10th goes, then none.
             void Used(int count)
@@ -184,7 +165,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
 
             // Documents out for signing and editing while the licence was valid.
             string sent = Add(Files("Service Agreement"));
-            Licensed();
+            BehindLicenceCheck();
             Transition(sent, "UnsignedToSent");
             Transition("1", "UnsignedToEditing");
             App.IsLicenseValid = false;

@@ -20,13 +20,6 @@ namespace AdobeSignVaultApp.Tests.Jobs
         // How the example document as sent is shown; the signed one from Adobe has a page more.
         protected static readonly string AsSent = $"Service Agreement.pdf ({new FileInfo(Path.Combine(Example, "files", "Service Agreement.pdf")).Length} bytes)";
 
-        /// <summary>Begins behind the licence check, once the start-up's licence check task (which refuses) has run.</summary>
-        protected void BehindLicenceCheck()
-        {
-            Program.Host.RunDueTasks();
-            App.IsLicenseValid = true;
-        }
-
         /// <summary>Signs in, makes the transition as bob and returns the object's agreement id.</summary>
         protected string Send(string objectId = "1", bool webhook = true, string transition = "WFT.AdobeSign.UnsignedToSent")
         {
@@ -87,6 +80,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
             string shown = WaitFor("1", "Declined by Signers: Carol Customer");
             Assert.Contains("Adobe Sign Status: CANCELLED", shown);
             Assert.Matches("Signing Timestamps: Carol Customer: .+ UTC", shown);
+            Assert.Contains("Response: Wrong amount", shown);
             // The code's cancel check (MFAdobeSign.Canceled) counts the sender's cancel and expiry, not a decline.
             Assert.Contains("State: Unsigned", shown);
         }

@@ -14,7 +14,7 @@ namespace AdobeSignVaultApp.Tests.Rules
         public void SendingIsRefusedWithTheCodesMessage()
         {
             SignIn(registerWebhook: false);
-            Licensed();
+            BehindLicenceCheck();
             string text = Path.GetTempFileName() + ".txt";
             File.WriteAllText(text, "no PDF");
             string duplicate = Add(Files("Service Agreement"));
@@ -42,7 +42,7 @@ namespace AdobeSignVaultApp.Tests.Rules
             Refused(duplicate, "Duplicate document found in Adobe Sign");
 
             // eve is a vault user without an Adobe account: sent with the integration account only when it is allowed.
-            Config(c => c["AdvancedConf"]["AdobeSign_Use_Integration_Account"] = false);
+            Configure(c => c["AdvancedConf"]["AdobeSign_Use_Integration_Account"] = false);
             Refused("1", "Sorry, but sending documents for signing requires an Adobe Acrobat Sign account, which seems to be missing for the user eve@example.com.", "eve");
         }
 
@@ -50,10 +50,10 @@ namespace AdobeSignVaultApp.Tests.Rules
         public void RecipientsCanBeAddedInAdobeOnlyWhenAllowed()
         {
             SignIn(registerWebhook: false);
-            Licensed();
+            BehindLicenceCheck();
             Assert.Contains("State: Editing", Transition(Add(Files("Service Agreement"), ""), "UnsignedToEditing"));
 
-            Config(c => c["AdvancedConf"]["AdobeSign_Allow_Adding_Recipients"] = false);
+            Configure(c => c["AdvancedConf"]["AdobeSign_Allow_Adding_Recipients"] = false);
             Assert.Equal("transition failed: At least one recipient must be defined in document metadata.",
                 Transition(Add(Files("Service Agreement"), ""), "UnsignedToEditing"));
             Transition("1", "UnsignedToEditing");
@@ -65,7 +65,7 @@ namespace AdobeSignVaultApp.Tests.Rules
         public void CancellingACompletedAgreementIsRefused()
         {
             SignIn(registerWebhook: false);
-            Licensed();
+            BehindLicenceCheck();
             string d = Add(Files("Service Agreement"), "PD.AdobeSign.Signers=1");
             Transition(d, "UnsignedToSent");
             Control($"agreements/{Prop(d, "PD.AdobeSign.Agreement")}/participants/carol@example.com/sign");

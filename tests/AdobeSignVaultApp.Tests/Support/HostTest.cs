@@ -53,7 +53,18 @@ namespace AdobeSignVaultApp.Tests.Support
             string file = Path.GetTempFileName();
             File.WriteAllText(file, configuration.ToString());
             try { return Run($"config \"{file}\""); }
-            finally { File.Delete(file); }
+            finally
+            {
+                File.Delete(file);
+                Program.Host.RunDueTasks(); // the configuration broadcast reloads the workflow maps
+            }
+        }
+
+        /// <summary>Begins behind the licence check, once the start-up's licence check task (which refuses) has run.</summary>
+        protected void BehindLicenceCheck()
+        {
+            Program.Host.RunDueTasks();
+            App.IsLicenseValid = true;
         }
 
         /// <summary>Authenticates the common user as the given Adobe user and registers the webhook.</summary>
