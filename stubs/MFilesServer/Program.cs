@@ -60,7 +60,7 @@ namespace MFilesServer
             Host = new VaultApplicationHost();
             Host.Start(new AdobeSignVaultApp.VaultApplication(), vault);
             Host.StartHttpsListener(httpsUrl);
-            Environment.SetEnvironmentVariable("STUB_HOSTS", GivenStubHosts ?? $"api.echosign.com={serviceUrl};tenant.signing-service.example={serviceUrl};" +
+            Environment.SetEnvironmentVariable("STUB_HOSTS", !string.IsNullOrEmpty(GivenStubHosts) ? GivenStubHosts : $"api.echosign.com={serviceUrl};tenant.signing-service.example={serviceUrl};" +
                 $"webhook-handler.example={serviceUrl};vault.example={Host.HttpsUrl}");
             pendingSignIn = null;
         }
