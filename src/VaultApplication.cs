@@ -883,6 +883,7 @@ namespace AdobeSignVaultApp
                 {
                     string error = "";
                     Dictionary<string, string> sharedUris = this.AdobeApiHelper.GetBaseUris(AdobeAuthorization.GetTokens(this.AdobeTokens, this)?.GetBearerToken(), out error);
+                    this.AdobeAccessPoints = this.AdobeAccessPoints ?? new AdobeAccessPoints();
 
                     this.AdobeAccessPoints.api_access_point = sharedUris.ContainsKey(src.Helper.SettingNames.ApiAccessPoint.ToString()) ? sharedUris[src.Helper.SettingNames.ApiAccessPoint.ToString()] : "";
 
@@ -1021,7 +1022,7 @@ namespace AdobeSignVaultApp
             vaultGuid = vaultGuid.Replace("{", string.Empty);
             vaultGuid = vaultGuid.Replace("}", string.Empty);
 
-            string tmp = webHookUrl;
+            string tmp = webHookUrl ?? "";
             if (!tmp.StartsWith("https://"))
             {
                 tmp = "https://" + tmp;

@@ -610,7 +610,8 @@ namespace AdobeSignVaultApp
                     statusProperty.TypedValue.Value = agreementInfo.Status.ToString();
                     propertyValues.Add(index++, statusProperty);
 
-                    if (agreementInfo.ExternalId != null && !string.IsNullOrWhiteSpace(agreementInfo.ExternalId.Id))
+                    // An empty URL leaves the link as it is; a null URL resets it
+                    if (agreementInfo.ExternalId != null && agreementInfo.ExternalId.Id != "")
                     {
                         PropertyValue urlProperty = new PropertyValue();
                         urlProperty.PropertyDef = this.Configuration.MF_PD_AdobeSign_AgreementURL.ID;
@@ -658,6 +659,7 @@ namespace AdobeSignVaultApp
             {
                 string message = "The agreement '" + agreementInfo?.Id + "' couldn't be checked in " + $"to M-Files after it was sent for signing.\n\n{e}";
                 this.Logger?.Log(LogLevel.Error, $"{message}");
+                throw;
             }
         }
 

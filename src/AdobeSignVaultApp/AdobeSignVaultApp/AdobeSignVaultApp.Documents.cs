@@ -263,7 +263,7 @@ namespace AdobeSignVaultApp
             xApiUser: string.IsNullOrWhiteSpace(mfilesAgreement.XApiUser) ? null : $"email:{mfilesAgreement.XApiUser}"
             );
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
 
             string msg = $"Agreement documents: {(documents is null ? "No documents." : documents.ToJson())}";
             Logger?.Log(LogLevel.Info, FormattableStringFactory.Create("{0}", msg));

@@ -38,10 +38,32 @@ namespace AdobeSignVaultApp.Tests.Jobs
             Assert.Contains(App.AdobeTokens.refresh_token, StoredCredentials());
             Assert.Contains("The common user 'alice@example.com' is authenticated", Dashboard());
 
+            // Whether a user of the common user's Adobe account has an account of their own.
+            string api = App.AdobeAccessPoints.api_access_point;
+            Assert.True(src.Helper.AdobeApiHelper.AdobeSignUserAccountExists("bob@example.com", App.AdobeTokens.GetBearerToken(), api));
+            Assert.False(src.Helper.AdobeApiHelper.AdobeSignUserAccountExists("eve@example.com", App.AdobeTokens.GetBearerToken(), api));
+
             string token = App.AdobeTokens.access_token;
             App.AdobeTokens.expiration_time = DateTime.UtcNow.AddMinutes(-1);
             Assert.Contains("The common user 'alice@example.com' is authenticated", Dashboard());
             Assert.NotEqual(token, App.AdobeTokens.access_token);
+        }
+
+        [Fact]
+        public void SignInWithoutAccessPointsGetsTheBaseUris()
+        {
+            using HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            Uri redirect = http.GetAsync(ServiceUrl + "/public/oauth/v2?response_type=code&client_id=CBJCHBCAABAAstandinclientid" +
+                "&redirect_uri=https://www.vendor.example&login_email=alice@example.com").Result.Headers.Location;
+            NamedValues data = new NamedValuesClass();
+            data.set_Value("RefreshToken", "");
+            data.set_Value("AuthorizationToken", System.Web.HttpUtility.ParseQueryString(redirect.Query)["code"]);
+            data.set_Value("AdditionalQueryParamValues", "");
+            Vault.ExtensionAuthenticationOperations.StoreExtensionAuthenticationSpecialCredentials(MFExtensionAuthenticationSpecialUserType.MFExtensionAuthenticationSpecialUserCommon,
+                MFiles.VAF.Common.ApplicationDefinition.Guid.ToString().Trim('{', '}'),
+                new ExtensionAuthenticationResponseClass { ConfigurationName = "Adobe.Sign.Authentication", AuthenticationData = data });
+            Assert.StartsWith(ServiceUrl + "/api/rest/v6", App.AdobeAccessPoints.api_access_point);
+            Assert.Contains("The common user 'alice@example.com' is authenticated", Dashboard());
         }
 
         [Fact]

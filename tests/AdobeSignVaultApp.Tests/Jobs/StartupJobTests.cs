@@ -42,6 +42,7 @@ namespace AdobeSignVaultApp.Tests.Jobs
             Assert.Contains("Error: The state transition \"WFT.AdobeSign.SentToCanceled\" has an invalid \"to\" or \"from\" state.", errors);
             Assert.Contains("Error: You must define the \"Password\" property", errors);
             Assert.Contains("Error: No workflow configuration could be found.", Configure(c => c["AdobeSign_Workflow_Conf"] = new JArray()));
+            Assert.StartsWith("Info: WebHook end point", Configure(c => c["WebhookConfiguration"]["WebhookUrl"] = null));
 
             string valid = Configure(c =>
             {

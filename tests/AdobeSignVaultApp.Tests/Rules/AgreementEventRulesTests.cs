@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using AdobeSignVaultApp.src.WebhookEvents;
 using AdobeSignVaultApp.Tests.Jobs;
 using MFilesAPI;
@@ -57,6 +59,27 @@ namespace AdobeSignVaultApp.Tests.Rules
             Assert.DoesNotContain("Waiting for Signers", shown);
             Assert.Matches(@"Signing Timestamps: Carol Customer: [^\n]+ UTC\n\s*Erin Witness: [^\n]+ UTC", shown);
             Assert.Single(Regex.Matches(shown, "Carol Customer: "));
+        }
+
+        [Fact]
+        public void SignersInTheSameSecondAreBothTimestamped()
+        {
+            int doc = Add("PD.AdobeSign.Signers=1,3");
+            string id = Send(doc.ToString());
+            WaitFor($"{doc}", "Summary.pdf");
+            while (DateTime.UtcNow.Millisecond > 500) Thread.Sleep(10);
+            Control($"agreements/{id}/participants/carol@example.com/sign");
+            Control($"agreements/{id}/participants/erin@example.com/sign");
+            Assert.Matches(@"Signing Timestamps: Carol Customer: [^\n]+ UTC\n\s*Erin Witness: [^\n]+ UTC", WaitFor($"{doc}", "State: Signed"));
+        }
+
+        [Fact]
+        public void DocumentsThatCantBeListedFailWithAdobesError()
+        {
+            SignIn(registerWebhook: false);
+            App.CurrentConfiguration().AdvancedConf.AdobeSign_Summary_Include = false;
+            var agreement = new src.Helper.MFilesAgreement { AgreementEvent = new AdobeAcrobatSignEvent { agreement = new AgreementBase { id = "UNKNOWN" } } };
+            Assert.Contains("INVALID_AGREEMENT_ID", Assert.Throws<IO.Swagger.Client.ApiException>(() => App.MFAdobeSign.GetDocuments(agreement)).Message);
         }
 
         [Fact]

@@ -40,10 +40,26 @@ namespace AdobeSignVaultApp.Tests.Rules
                 "The document can't be sent for signing because the document \"Terms.pdf\" specified as a property value doesn't exist.");
             Refused(Add(text), "The object doesn't have any PDF documents to be sent for signing.");
             Refused(duplicate, "Duplicate document found in Adobe Sign");
+            string broken = Path.Combine(Path.GetTempPath(), "Warranty.pdf"); // sent after the first document
+            File.WriteAllText(broken, "no PDF");
+            Refused(Add(Files("Service Agreement") + "," + broken), "Error calling CreateTransientDocument: {\"code\":\"UNSUPPORTED_MEDIA_TYPE\"");
 
             // eve is a vault user without an Adobe account: sent with the integration account only when it is allowed.
             Configure(c => c["AdvancedConf"]["AdobeSign_Use_Integration_Account"] = false);
             Refused("1", "Sorry, but sending documents for signing requires an Adobe Acrobat Sign account, which seems to be missing for the user eve@example.com.", "eve");
+        }
+
+        [Fact]
+        public void SendingFailsWhenTheAgreementCantBeRecordedOrAdobeCantBeReached()
+        {
+            string apiUser = "bob@example.com";
+            Assert.Throws<InformationalException>(() => App.MFAdobeSign.ExecuteUploadTask(null, null, "Doc", "", null, null, false, ref apiUser));
+
+            SignIn(registerWebhook: false);
+            BehindLicenceCheck();
+            App.CurrentConfiguration().MF_PD_AdobeSign_LatestChange.ID = 9999; // a property definition that the vault no longer has
+            Assert.StartsWith("transition failed: ", Transition("1", "UnsignedToSent"));
+            Assert.Contains("State: Unsigned", Run("show 1"));
         }
 
         [Fact]

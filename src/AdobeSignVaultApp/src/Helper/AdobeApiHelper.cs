@@ -116,7 +116,7 @@ namespace AdobeSignVaultApp.src.Helper
 
                 var request = new RestRequest($"users/me", Method.GET);
                 request.AddHeader("Authorization", authorization);
-                request.AddHeader("x-api-user", null);
+                request.AddHeader("x-api-user", string.IsNullOrWhiteSpace(email) ? null : "email:" + email);
 
                 var response = client.Execute(request);
                 DetailedUserInfoEx info = JsonConvert.DeserializeObject<DetailedUserInfoEx>(response.Content);

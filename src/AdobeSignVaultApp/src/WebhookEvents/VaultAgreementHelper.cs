@@ -249,7 +249,7 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 					{
 						// Write the timestamps on a human-readable montage
 						System.Text.StringBuilder tSMontage = new System.Text.StringBuilder(AdobeSignVaultApp.Helper.GetValue(objectVersionAndProperties.Properties, config.AdvancedPropConf.MF_PD_AdobeSign_Signing_Timestamp_Details, ""));
-						SortedList<DateTime, string> timeStampMontageList = new SortedList<DateTime, string>();
+						SortedList<DateTime, string> timeStampMontageList = new SortedList<DateTime, string>(Comparer<DateTime>.Create((a, b) => a <= b ? -1 : 1)); // keeps signers with the same timestamp
 						foreach (var signeesLookup in dict)
 						{
 							if (signeesLookup.Key != -1)

@@ -59,6 +59,11 @@ namespace AdobeSignVaultApp
             });
             t.Wait();
 
+            if (agreementInfo == null)
+            {
+                throw new InformationalException("The Adobe Acrobat Sign API connection couldn't be set up. For more information, contact your M-Files administrator.");
+            }
+
             if (!agreementInfo.SenderEmail.Equals(apiUser, StringComparison.InvariantCultureIgnoreCase))
             {
                 apiUser = "";
@@ -147,6 +152,10 @@ namespace AdobeSignVaultApp
                                 {
                                     throw new InformationalException("Sorry, but sending documents for signing requires an Adobe Acrobat Sign account, which seems to be missing for the user " + apiUser + ".\n\n" + ex.Message, ex);
                                 }
+                            }
+                            else
+                            {
+                                throw;
                             }
                         }
                     }
