@@ -52,7 +52,7 @@ namespace AdobeSignVaultApp
 
             IO.Swagger.model.agreements.AgreementInfo agreementInfo = null;
 
-            string apiUserAccount = apiUser?.ToString();
+            string apiUserAccount = apiUser;
             var t = Task.Run(async () => {
                 System.Globalization.CultureInfo.CurrentCulture = currentCultureNodified;
                 agreementInfo = Upload(mfDocs, mfSigners, documentName, message, objVersionAndProperties, allowedSignerGroupPropertyIDs, editing, apiUserAccount);
@@ -762,10 +762,10 @@ namespace AdobeSignVaultApp
                 // First tuple element is object property to be tracked, second is prop to track a whole document change and third signer property relating to the tracked prop
                 if (propValue != null)
                 {
-                    foreach (var propLookup in propValue.TypedValue.GetValueAsLookups())
+                    foreach (Lookup propLookup in propValue.TypedValue.GetValueAsLookups())
                     {
                         // get signer prop values
-                        trackStatusChangesForTheseSigners.Add(((Lookup)propLookup).Item);
+                        trackStatusChangesForTheseSigners.Add(propLookup.Item);
                     }
                 }
             }

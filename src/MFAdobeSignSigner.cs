@@ -98,7 +98,7 @@ namespace AdobeSignVaultApp
 
                     foreach (string doc in signer.VisiblePages)
                     {
-                        MFAdobeSignDocumentOutgoing refrcdDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).Select(d => d).SingleOrDefault();
+                        MFAdobeSignDocumentOutgoing refrcdDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).SingleOrDefault();
                         bool signatureFound = false; //clear flag
 
                         try
@@ -120,7 +120,7 @@ namespace AdobeSignVaultApp
                         // Scan restricted documents for this recipient's signature
                         foreach (string doc in restrictedDocIDsList)
                         {
-                            MFAdobeSignDocumentOutgoing refrcdDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).Select(d => d).SingleOrDefault();
+                            MFAdobeSignDocumentOutgoing refrcdDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).SingleOrDefault();
                             bool signatureFound = false; //clear flag
 
                             try

@@ -32,7 +32,7 @@ namespace AdobeSignVaultApp
 
             ObjVers batchSearchCriteria = new ObjVers();   //This is an object that could contain an array of ObjVer that needs to be looked up.
             
-            foreach (MFilesAPI.Lookup l in ((ITypedValue)((IPropertyValue)MSLUSigners).TypedValue).GetValueAsLookups())
+            foreach (MFilesAPI.Lookup l in MSLUSigners.TypedValue.GetValueAsLookups())
             {
                 ObjVer documentAsObjVer = new ObjVer();
                 documentAsObjVer.Type = l.ObjectType;

@@ -285,7 +285,7 @@ namespace AdobeSignVaultApp
                         }
                     }
 
-                    IStateTransitions wfstates = (IStateTransitions)((IWorkflowAdmin)this.PermanentVault.WorkflowOperations.GetWorkflowAdmin((int)wc.MF_WF_AdobeSign.ID)).StateTransitions;
+                    StateTransitions wfstates = this.PermanentVault.WorkflowOperations.GetWorkflowAdmin(wc.MF_WF_AdobeSign.ID).StateTransitions;
 
                     // check if the state transitions have been given properly
                     StateTransition unsignedToAuthoring = null;

@@ -189,7 +189,7 @@ namespace AdobeSignVaultApp
                         {
                             {
                                 existing = new MFilesAPI.PropertyValue();
-                                existing.PropertyDef = (int)this.Configuration.AdvancedPropConf.MF_PD_AdobeSign_FilesIDMapping;
+                                existing.PropertyDef = this.Configuration.AdvancedPropConf.MF_PD_AdobeSign_FilesIDMapping;
                                 string message = this.Configuration.AdvancedPropConf.MF_PD_AdobeSign_FilesIDMapping
                                                 + $" was added to the document with the ID {env.ObjVer.ID}" +
                                                 ". To avoid this message in the future, use M-Files Admin to specify the property to be part of this class by default.";
@@ -628,7 +628,7 @@ namespace AdobeSignVaultApp
                 if (!string.IsNullOrWhiteSpace(accessCode))
                 {
                     PropertyValue accessCodeProperty = new PropertyValue();
-                    accessCodeProperty.PropertyDef = (int)this.Configuration.AdvancedPropConf.MF_PD_AdobeSign_AccessCode;
+                    accessCodeProperty.PropertyDef = this.Configuration.AdvancedPropConf.MF_PD_AdobeSign_AccessCode;
                     accessCodeProperty.TypedValue.Value = accessCode;
                     propertyValues.Add(index++, accessCodeProperty);
                 }
@@ -1030,7 +1030,7 @@ namespace AdobeSignVaultApp
                         AgreementInfo = changedAgreement.AgreementInfo,
                         AgreementEvent = agreementEvent,
                         ObjectVersionAndProperties = agreementObject,
-                        XApiUser = VaultAgreementHelper.GetAgreementSender(agreementObject, (int)this.Configuration.MF_PD_AdobeSign_Sender)
+                        XApiUser = VaultAgreementHelper.GetAgreementSender(agreementObject, this.Configuration.MF_PD_AdobeSign_Sender)
                     };
 
                     try

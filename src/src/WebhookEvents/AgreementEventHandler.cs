@@ -34,7 +34,7 @@ namespace AdobeSignVaultApp.src.WebhookEvents
             {
                 AgreementEvent = incomingAgreementEvent,
                 ObjectVersionAndProperties = objectVersionAndProperties,
-                XApiUser = VaultAgreementHelper.GetAgreementSender(objectVersionAndProperties, (int)configuration.MF_PD_AdobeSign_Sender)
+                XApiUser = VaultAgreementHelper.GetAgreementSender(objectVersionAndProperties, configuration.MF_PD_AdobeSign_Sender)
             };
 
             bool isFinished = false;

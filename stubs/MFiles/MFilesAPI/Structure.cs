@@ -1,6 +1,5 @@
 // Stand-in for M-Files' MFilesAPI (not the real product): metadata structure, accounts and object version types.
 using System;
-using System.Collections;
 using System.Linq;
 
 namespace MFilesAPI
@@ -57,12 +56,9 @@ namespace MFilesAPI
         public int ToState { get; set; }
     }
 
-    public interface IStateTransitions : IEnumerable { }
-    public class StateTransitions : MFCollection<StateTransition>, IStateTransitions { }
+    public class StateTransitions : MFCollection<StateTransition> { }
 
-    public interface IWorkflowAdmin { StateTransitions StateTransitions { get; } }
-
-    public class WorkflowAdmin : IWorkflowAdmin
+    public class WorkflowAdmin
     {
         public Workflow Workflow { get; set; } = new Workflow();
         public States States { get; set; } = new States();

@@ -25,9 +25,6 @@ namespace MFilesAPI
     public class Strings : MFCollection<string> { }
     public class UserOrUserGroupIDs : MFCollection<int> { }
 
-    public interface ITypedValue { Lookups GetValueAsLookups(); }
-    public interface IPropertyValue { TypedValue TypedValue { get; } }
-
     public class Lookup
     {
         public int Item { get; set; }
@@ -52,7 +49,7 @@ namespace MFilesAPI
         }
     }
 
-    public class TypedValue : ITypedValue
+    public class TypedValue
     {
         private object value;
         public MFDataType DataType { get; private set; }
@@ -160,7 +157,7 @@ namespace MFilesAPI
         }
     }
 
-    public class PropertyValue : IPropertyValue
+    public class PropertyValue
     {
         public int PropertyDef { get; set; }
         public TypedValue TypedValue { get; set; } = new TypedValue();
