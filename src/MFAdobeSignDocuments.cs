@@ -120,7 +120,7 @@ namespace AdobeSignVaultApp
                     if (config.AdvancedConf.AdobeSign_Write_Debug_Information)
                     {
                         string message = string.Format("Document '{0}' (ID {1}) has no file ID to GUID mapping available for file '{2}', fall back to uploading file using ID.\n\n",
-                            vault.ObjectPropertyOperations.GetProperty(objVer, 0).TypedValue.DisplayValue,
+                            vault.ObjectPropertyOperations.GetProperty(objVer, (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle).TypedValue.DisplayValue,
                             objVer.ID, sDoc.Name);
 
                         Logger?.Log(LogLevel.Warn, FormattableStringFactory.Create("{0}", message));

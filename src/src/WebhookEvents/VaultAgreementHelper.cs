@@ -105,7 +105,7 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 					if (AdobeSignVaultApp.Helper.Debug)
 					{
 						string messageText = "The document \""
-												+ objectVersionAndProperties.Properties.GetProperty(0).TypedValue.DisplayValue
+												+ objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle).TypedValue.DisplayValue
 												+ "\""
 												+ string.Format(" (ID {0}) can't be uploaded right now because it's checked out by ", objectVersionAndProperties.ObjVer.ID)
 												+ "the user "
@@ -420,7 +420,7 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 				}
 				if (config.AdvancedConf.AdobeSign_Write_Debug_Information)
 				{
-					throw new Exception(string.Format("An error occurred while uploading the following document:\n\nName: {0}\nID: {1}\n\nError description:\n\n{2}", objectVersionAndProperties.Properties.GetProperty(0).TypedValue.DisplayValue, objectVersionAndProperties.ObjVer.ID, ex.ToString()), ex);
+					throw new Exception(string.Format("An error occurred while uploading the following document:\n\nName: {0}\nID: {1}\n\nError description:\n\n{2}", objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle).TypedValue.DisplayValue, objectVersionAndProperties.ObjVer.ID, ex.ToString()), ex);
 				}
 				else
 				{
