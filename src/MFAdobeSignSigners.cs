@@ -71,7 +71,6 @@ namespace AdobeSignVaultApp
                 catch (Exception)
                 {
                 }
-                # region MFiles 22.9 | Year 2023 - Adding support for SMS recipient feature
                 PropertyValue signerPhoneNumber = null;
                 try
                 {
@@ -80,12 +79,6 @@ namespace AdobeSignVaultApp
                 catch (Exception)
                 {
                 }
-                #endregion
-
-                # region Миграция с AdobeSign
-                int DocObjID = result.ObjVer.ID;
-                #endregion
-
 
                 if (signerName == null || signerName.TypedValue.IsNULL() || signerName.TypedValue.DisplayValue == "")
                     throw new Exception("The document can't be sent for signing, because the name of the recipient (ID = " + result.ObjVer.ID.ToString() + ") is either not set or the alias for the name is incorrect.");
@@ -104,23 +97,21 @@ namespace AdobeSignVaultApp
                         throw new Exception("The document can't be sent for signing, because the phone number of the recipient (ID = " + result.ObjVer.ID.ToString() + ") is either not set or the alias for the phone number is incorrect.");
                 }
 
-#region Миграция с AdobeSign
                 if (!ignoreRoutingOrder)
                 {
-                    Signers.Add(new MFAdobeSignSigner(signerName, signerEmail, role, authentication, signerCountryCode, signerPhoneNumber, routingOrder + 1, accessCode, additionalSignerPropertyID, DocObjID));
+                    Signers.Add(new MFAdobeSignSigner(signerName, signerEmail, role, authentication, signerCountryCode, signerPhoneNumber, routingOrder + 1, accessCode, additionalSignerPropertyID, result.ObjVer.ID));
                 }
                 else {
                     if (Signers.Where(s => s.Name == signerName.TypedValue.GetValueAsUnlocalizedText() && s.EmailLwr == signerEmail.TypedValue.GetValueAsUnlocalizedText().ToLower() && !(s.SignerGroupPropID == additionalSignerPropertyID)).Any())
                     {
                         if (Config.AdvancedConf.AdobeSign_Write_Debug_Information)
-                            throw new InformationalException("The document can't be sent for signing because a recipient (ID: " + DocObjID + ") with same name (" + signerName.TypedValue.GetValueAsUnlocalizedText() + ") and email (" + signerEmail.TypedValue.GetValueAsUnlocalizedText() + ") exists in different recipients groups and routing is disabled.");
+                            throw new InformationalException("The document can't be sent for signing because a recipient (ID: " + result.ObjVer.ID + ") with same name (" + signerName.TypedValue.GetValueAsUnlocalizedText() + ") and email (" + signerEmail.TypedValue.GetValueAsUnlocalizedText() + ") exists in different recipients groups and routing is disabled.");
                         else
-                            throw new InformationalException("The document can't be sent for signing because a recipient (ID: " + DocObjID + ") with same name and email exists in different recipients groups and routing is disabled.");
+                            throw new InformationalException("The document can't be sent for signing because a recipient (ID: " + result.ObjVer.ID + ") with same name and email exists in different recipients groups and routing is disabled.");
                     }
-                    Signers.Add(new MFAdobeSignSigner(signerName, signerEmail, role, authentication, signerCountryCode, signerPhoneNumber, 1, accessCode, additionalSignerPropertyID, DocObjID));
+                    Signers.Add(new MFAdobeSignSigner(signerName, signerEmail, role, authentication, signerCountryCode, signerPhoneNumber, 1, accessCode, additionalSignerPropertyID, result.ObjVer.ID));
                 }
             }
-            #endregion
             if (Signers.Count == 0)
             {
                 throw new InformationalException("At least one recipient must be defined in document metadata.");

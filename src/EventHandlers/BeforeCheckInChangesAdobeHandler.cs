@@ -43,7 +43,7 @@ namespace AdobeSignVaultApp
                     foreach (WorkflowConfiguration wc in this.Configuration.AdobeSign_Workflow_Conf)
                     {
 
-                        // Scenario 0 - the state is changed from unsigned to editing
+                        // The state is changed from unsigned to editing
                         // The document needs to be sent for editing
                         if (wc.MF_SC_AdobeSign_Unsigned_Editing != null)
                         {
@@ -55,7 +55,7 @@ namespace AdobeSignVaultApp
                             }
                         }
 
-                            // Scenario 0.1 - the state is changed from editing to sent for signing
+                            // The state is changed from editing to sent for signing
                             // The properties need to be updated only
                             if (wc.MF_SC_AdobeSign_Editing_SentForSigning != null)
                         {
@@ -67,7 +67,7 @@ namespace AdobeSignVaultApp
                             }
                         }
 
-                            // Scenario 0.2 - the state is changed from editing to canceled
+                            // The state is changed from editing to canceled
                             // The agreement needs to be voided
                             if (wc.MF_SC_AdobeSign_Editing_CancelSigning != null)
                         {
@@ -79,7 +79,7 @@ namespace AdobeSignVaultApp
                             }
                         }
 
-                        // Scenario 1 - the vault application state is changed from authoring to signing, and the product configuration has been set accordingly
+                        // The vault application state is changed from authoring to signing, and the product configuration has been set accordingly
                         int authoringToSigningStateId = wc.MF_SC_AdobeSign_Unsigned_SentForSigning.ID;
                         int signingToCanceledStateId = wc.MF_SC_AdobeSign_SentForSigning_CancelSigning.ID;
 
@@ -88,7 +88,7 @@ namespace AdobeSignVaultApp
                             needToSend = true;
                         }
 
-                        // Scenario 2 - the vault application state is changed from signing to canceled, and the product configuration has been set accordingly
+                        // The vault application state is changed from signing to canceled, and the product configuration has been set accordingly
                         if (newState.Value.GetLookupID() == signingToCanceledStateId)
                         {
                             PropertyValue statusProp;
