@@ -329,12 +329,12 @@ namespace AdobeSignVaultApp
                 }
 
                 // Check that the correct vault guid is sent.
-                Claim guestIdClaim = jwtSecurityToken.Claims.Where(x => x.Type.Equals("guid")).FirstOrDefault();
+                Claim guidClaim = jwtSecurityToken.Claims.Where(x => x.Type.Equals("guid")).FirstOrDefault();
                 
                 // Make vault guid to be without brackets for checking purposes, so like below:
                 vaultGuid = vaultGuid.Replace("{", "");
                 vaultGuid = vaultGuid.Replace("}", "");
-                if (guestIdClaim == null || string.Compare( guestIdClaim.Value?.ToLowerInvariant(), vaultGuid.ToLowerInvariant(), StringComparison.InvariantCulture) != 0)
+                if (guidClaim == null || string.Compare( guidClaim.Value?.ToLowerInvariant(), vaultGuid.ToLowerInvariant(), StringComparison.InvariantCulture) != 0)
                 {
                     var logger = LogManager.GetLogger(typeof(AdobeAuthorization));
                     logger?.Log(LogLevel.Error, $"Adobe Acrobat Sign: The expected claim 'guid' was not found.");

@@ -47,14 +47,14 @@ namespace AdobeSignVaultApp
             DateTimeFormatInfo dateFormat = new DateTimeFormatInfo();
             dateFormat.FullDateTimePattern = usCultureInfo.DateTimeFormat.SortableDateTimePattern;
 
-            CultureInfo currentCultureNodified = (CultureInfo)CultureInfo.CurrentCulture.Clone();
-            currentCultureNodified.DateTimeFormat = dateFormat;
+            CultureInfo currentCultureModified = (CultureInfo)CultureInfo.CurrentCulture.Clone();
+            currentCultureModified.DateTimeFormat = dateFormat;
 
             IO.Swagger.model.agreements.AgreementInfo agreementInfo = null;
 
             string apiUserAccount = apiUser;
             var t = Task.Run(async () => {
-                System.Globalization.CultureInfo.CurrentCulture = currentCultureNodified;
+                System.Globalization.CultureInfo.CurrentCulture = currentCultureModified;
                 agreementInfo = Upload(mfDocs, mfSigners, documentName, message, objVersionAndProperties, allowedSignerGroupPropertyIDs, editing, apiUserAccount);
             });
             t.Wait();
@@ -898,17 +898,17 @@ namespace AdobeSignVaultApp
 
                 DateTime? signedDate = null;
                 string correspondingSigningStatusProp = participantSetInfo.Status.ToString();
-                int latestAdobeSignTrackingProp = signer?.signerObjectID ?? -1;
+                int signerObjectId = signer?.signerObjectID ?? -1;
                 foreach (var participantInfo in participantSetInfo.MemberInfos)
                 {
                     var changeAble = false;
-                    if (latestAdobeSignTrackingProp == -1)
+                    if (signerObjectId == -1)
                     {
                         changeAble = true;
                     }
-                    else if (latestAdobeSignTrackingProp != -1 && trackedAdobeSignPropValueID != -1)
+                    else if (signerObjectId != -1 && trackedAdobeSignPropValueID != -1)
                     {
-                        if ((trackStatusChangesForTheseSigners.Contains(latestAdobeSignTrackingProp) || trackStatusChangesForTheseSigners.Count == 0) || overallChange)
+                        if ((trackStatusChangesForTheseSigners.Contains(signerObjectId) || trackStatusChangesForTheseSigners.Count == 0) || overallChange)
                         {
                             changeAble = true;
                         }    
@@ -940,7 +940,7 @@ namespace AdobeSignVaultApp
                             if (completed)
                             {
                                 signedDate = CompletedDate(agreementEvents, participantInfo.Id, participantInfo.Email);
-                                alreadyInStatus = VaultApp.CheckIfSignerInCorrectStatusProperty(latestAdobeSignTrackingProp, DetailedParticipantSetInfo.StatusEnum.COMPLETED, mfilesAgreement.ObjectVersionAndProperties);
+                                alreadyInStatus = VaultApp.CheckIfSignerInCorrectStatusProperty(signerObjectId, DetailedParticipantSetInfo.StatusEnum.COMPLETED, mfilesAgreement.ObjectVersionAndProperties);
                             }
                             else
                             {
@@ -951,14 +951,14 @@ namespace AdobeSignVaultApp
                                 }
                                 else
                                 {
-                                    alreadyInStatus = VaultApp.CheckIfSignerInCorrectStatusProperty(latestAdobeSignTrackingProp, DetailedParticipantSetInfo.StatusEnum.FAILED, mfilesAgreement.ObjectVersionAndProperties);
+                                    alreadyInStatus = VaultApp.CheckIfSignerInCorrectStatusProperty(signerObjectId, DetailedParticipantSetInfo.StatusEnum.FAILED, mfilesAgreement.ObjectVersionAndProperties);
                                 }
                             }
 
                             // Skip the change if it isn't newer than the latest change stored in the object
-                            if ((latestAdobeSignTrackingProp != -1 && alreadyInStatus &&
-                                    ((trackStatusChangesForTheseSigners.Contains(latestAdobeSignTrackingProp) || trackStatusChangesForTheseSigners.Count == 0) || overallChange)) ||
-                                latestAdobeSignTrackingProp == -1)
+                            if ((signerObjectId != -1 && alreadyInStatus &&
+                                    ((trackStatusChangesForTheseSigners.Contains(signerObjectId) || trackStatusChangesForTheseSigners.Count == 0) || overallChange)) ||
+                                signerObjectId == -1)
                             {
                                 DateTime latestChange = (DateTime)mfilesAgreement.ObjectVersionAndProperties.Vault.ObjectPropertyOperations.GetProperty(mfilesAgreement.ObjectVersionAndProperties.ObjVer,
                                     VaultApp.CurrentConfiguration().MF_PD_AdobeSign_LatestChange.ID).TypedValue.Value;
@@ -976,21 +976,21 @@ namespace AdobeSignVaultApp
 
                             if (changeOk && signedDate.HasValue)
                             {
-                                if (latestAdobeSignTrackingProp != -1 && trackedAdobeSignPropValueID != -1)
+                                if (signerObjectId != -1 && trackedAdobeSignPropValueID != -1)
                                 {
                                     if (VaultApp.allNewSignersSignedObjectsInfo[mfilesAgreement.ObjectVersionAndProperties.ObjVer.ID].ContainsKey(trackedAdobeSignPropValueID))
                                     {
                                         VaultApp.allNewSignersSignedObjectsInfo[mfilesAgreement.ObjectVersionAndProperties.ObjVer.ID][trackedAdobeSignPropValueID]
-                                            .Add(new Tuple<int, DateTime, string>(latestAdobeSignTrackingProp, signedDate.Value, correspondingSigningStatusProp));
+                                            .Add(new Tuple<int, DateTime, string>(signerObjectId, signedDate.Value, correspondingSigningStatusProp));
                                     }
                                     else
                                     {
                                         List<Tuple<int, DateTime, string>> eventAdded = new List<Tuple<int, DateTime, string>>();
-                                        eventAdded.Add(new Tuple<int, DateTime, string>(latestAdobeSignTrackingProp, signedDate.Value, correspondingSigningStatusProp));
+                                        eventAdded.Add(new Tuple<int, DateTime, string>(signerObjectId, signedDate.Value, correspondingSigningStatusProp));
                                         VaultApp.allNewSignersSignedObjectsInfo[mfilesAgreement.ObjectVersionAndProperties.ObjVer.ID].Add(trackedAdobeSignPropValueID, eventAdded);
                                     }
                                 }
-                                else if (latestAdobeSignTrackingProp == -1)
+                                else if (signerObjectId == -1)
                                 {
                                     VaultApp.allNewAddedSignersSignedInfo[mfilesAgreement.ObjectVersionAndProperties.ObjVer.ID].Add(new Tuple<string, DateTime, string>(participantInfo.Email, signedDate.Value, correspondingSigningStatusProp));
                                 }

@@ -98,20 +98,20 @@ namespace AdobeSignVaultApp
 
                     foreach (string doc in signer.VisiblePages)
                     {
-                        MFAdobeSignDocumentOutgoing refrcdDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).SingleOrDefault();
+                        MFAdobeSignDocumentOutgoing referencedDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).SingleOrDefault();
                         bool signatureFound = false; //clear flag
 
                         try
                         {
                             signatureFound =
-                                refrcdDoc.DocumentTags.Signatures.Contains(MFTags.SignaturePlaceholder(index + 1)) ||
-                                refrcdDoc.DocumentTags.Signatures.Contains(MFTags.SignatureBlockPlaceholder(index + 1)) ||
-                                refrcdDoc.DocumentTags.Signatures.Contains(MFTags.DigitalSignaturePlaceholder(index + 1));
+                                referencedDoc.DocumentTags.Signatures.Contains(MFTags.SignaturePlaceholder(index + 1)) ||
+                                referencedDoc.DocumentTags.Signatures.Contains(MFTags.SignatureBlockPlaceholder(index + 1)) ||
+                                referencedDoc.DocumentTags.Signatures.Contains(MFTags.DigitalSignaturePlaceholder(index + 1));
                         }
                         catch { }
                         if (!signatureFound)
                         {
-                            throw new InformationalException($"Some signature fields for the recipients are missing from document {refrcdDoc.Name}.");
+                            throw new InformationalException($"Some signature fields for the recipients are missing from document {referencedDoc.Name}.");
                         }
                     } //foreach (var doc in signer.VisiblePages)
 
@@ -120,20 +120,20 @@ namespace AdobeSignVaultApp
                         // Scan restricted documents for this recipient's signature
                         foreach (string doc in restrictedDocIDsList)
                         {
-                            MFAdobeSignDocumentOutgoing refrcdDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).SingleOrDefault();
+                            MFAdobeSignDocumentOutgoing referencedDoc = (MFAdobeSignDocumentOutgoing)mfDocs.MFDocs.Where(d => d.FileID == doc).SingleOrDefault();
                             bool signatureFound = false; //clear flag
 
                             try
                             {
                                 signatureFound =
-                                    refrcdDoc.DocumentTags.Signatures.Contains(MFTags.SignaturePlaceholder(index + 1)) ||
-                                    refrcdDoc.DocumentTags.Signatures.Contains(MFTags.SignatureBlockPlaceholder(index + 1)) ||
-                                    refrcdDoc.DocumentTags.Signatures.Contains(MFTags.DigitalSignaturePlaceholder(index + 1));
+                                    referencedDoc.DocumentTags.Signatures.Contains(MFTags.SignaturePlaceholder(index + 1)) ||
+                                    referencedDoc.DocumentTags.Signatures.Contains(MFTags.SignatureBlockPlaceholder(index + 1)) ||
+                                    referencedDoc.DocumentTags.Signatures.Contains(MFTags.DigitalSignaturePlaceholder(index + 1));
                             }
                             catch { }
                             if (signatureFound)
                             {
-                                throw new InformationalException($"The restricted document {refrcdDoc.Name} has signature fields for recipients who are not allowed to see the document.");
+                                throw new InformationalException($"The restricted document {referencedDoc.Name} has signature fields for recipients who are not allowed to see the document.");
                             }
                         }
                     }

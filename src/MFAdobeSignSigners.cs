@@ -34,11 +34,11 @@ namespace AdobeSignVaultApp
             
             foreach (MFilesAPI.Lookup l in MSLUSigners.TypedValue.GetValueAsLookups())
             {
-                ObjVer documentAsObjVer = new ObjVer();
-                documentAsObjVer.Type = l.ObjectType;
-                documentAsObjVer.ID = l.Item;
-                documentAsObjVer.Version = l.Version;
-                batchSearchCriteria.Add(-1, documentAsObjVer);
+                ObjVer signerObjVer = new ObjVer();
+                signerObjVer.Type = l.ObjectType;
+                signerObjVer.ID = l.Item;
+                signerObjVer.Version = l.Version;
+                batchSearchCriteria.Add(-1, signerObjVer);
             }
 
             foreach (ObjectVersionAndProperties result in vault.ObjectOperations.GetObjectVersionAndPropertiesOfMultipleObjects(batchSearchCriteria, true, false, false, true))

@@ -285,7 +285,7 @@ namespace AdobeSignVaultApp
                         }
                     }
 
-                    StateTransitions wfstates = this.PermanentVault.WorkflowOperations.GetWorkflowAdmin(wc.MF_WF_AdobeSign.ID).StateTransitions;
+                    StateTransitions stateTransitions = this.PermanentVault.WorkflowOperations.GetWorkflowAdmin(wc.MF_WF_AdobeSign.ID).StateTransitions;
 
                     // check if the state transitions have been given properly
                     StateTransition unsignedToAuthoring = null;
@@ -296,7 +296,7 @@ namespace AdobeSignVaultApp
 
                     if (wc.MF_SC_AdobeSign_Unsigned_SentForSigning != null && wc.MF_SC_AdobeSign_SentForSigning_CancelSigning != null)
                     {
-                        foreach (StateTransition stateTransition in wfstates)
+                        foreach (StateTransition stateTransition in stateTransitions)
                         {
                             if (wc.MF_SC_AdobeSign_Unsigned_Editing != null)
                             {

@@ -36,9 +36,9 @@ namespace AdobeSignVaultApp
 
                 // Need to get the StateID from new version because the env only contains the LoadInfo
                 ObjectVersionAndProperties objectVersionAndProperties = env.Vault.ObjectOperations.GetObjectVersionAndProperties(env.ObjVer, false);
-                MFilesAPI.PropertyValue newState = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
+                MFilesAPI.PropertyValue newStateTransition = objectVersionAndProperties.Properties.GetProperty((int)MFBuiltInPropertyDef.MFBuiltInPropertyDefStateTransition);
 
-                if (newState != null && !newState.Value.IsNULL())
+                if (newStateTransition != null && !newStateTransition.Value.IsNULL())
                 {
                     foreach (WorkflowConfiguration wc in this.Configuration.AdobeSign_Workflow_Conf)
                     {
@@ -47,9 +47,9 @@ namespace AdobeSignVaultApp
                         // The document needs to be sent for editing
                         if (wc.MF_SC_AdobeSign_Unsigned_Editing != null)
                         {
-                            int unsignedToEditingStateId = wc.MF_SC_AdobeSign_Unsigned_Editing.ID;
+                            int unsignedToEditingTransitionId = wc.MF_SC_AdobeSign_Unsigned_Editing.ID;
 
-                            if (newState.Value.GetLookupID() == unsignedToEditingStateId)
+                            if (newStateTransition.Value.GetLookupID() == unsignedToEditingTransitionId)
                             {
                                 needToSendForEditing = true;
                             }
@@ -59,9 +59,9 @@ namespace AdobeSignVaultApp
                             // The properties need to be updated only
                             if (wc.MF_SC_AdobeSign_Editing_SentForSigning != null)
                         {
-                            int editingToSendStateId = wc.MF_SC_AdobeSign_Editing_SentForSigning.ID;
+                            int editingToSendTransitionId = wc.MF_SC_AdobeSign_Editing_SentForSigning.ID;
 
-                            if (newState.Value.GetLookupID() == editingToSendStateId)
+                            if (newStateTransition.Value.GetLookupID() == editingToSendTransitionId)
                             {
                                 needToUpdate = true;
                             }
@@ -71,25 +71,25 @@ namespace AdobeSignVaultApp
                             // The agreement needs to be voided
                             if (wc.MF_SC_AdobeSign_Editing_CancelSigning != null)
                         {
-                            int editingToCancelStateId = wc.MF_SC_AdobeSign_Editing_CancelSigning.ID;
+                            int editingToCancelTransitionId = wc.MF_SC_AdobeSign_Editing_CancelSigning.ID;
 
-                            if (newState.Value.GetLookupID() == editingToCancelStateId)
+                            if (newStateTransition.Value.GetLookupID() == editingToCancelTransitionId)
                             {
                                 needToVoid = true;
                             }
                         }
 
                         // The vault application state is changed from authoring to signing, and the product configuration has been set accordingly
-                        int authoringToSigningStateId = wc.MF_SC_AdobeSign_Unsigned_SentForSigning.ID;
-                        int signingToCanceledStateId = wc.MF_SC_AdobeSign_SentForSigning_CancelSigning.ID;
+                        int authoringToSigningTransitionId = wc.MF_SC_AdobeSign_Unsigned_SentForSigning.ID;
+                        int signingToCanceledTransitionId = wc.MF_SC_AdobeSign_SentForSigning_CancelSigning.ID;
 
-                        if (newState.Value.GetLookupID() == authoringToSigningStateId)
+                        if (newStateTransition.Value.GetLookupID() == authoringToSigningTransitionId)
                         {
                             needToSend = true;
                         }
 
                         // The vault application state is changed from signing to canceled, and the product configuration has been set accordingly
-                        if (newState.Value.GetLookupID() == signingToCanceledStateId)
+                        if (newStateTransition.Value.GetLookupID() == signingToCanceledTransitionId)
                         {
                             PropertyValue statusProp;
                             if (!objectVersionAndProperties.Properties.TryGetProperty(this.Configuration.MF_PD_AdobeSign_Status.ID, out statusProp) || statusProp.Value.IsNULL() || !MFAdobeSign.Failed(statusProp.GetValueAsUnlocalizedText()))

@@ -96,9 +96,9 @@ namespace AdobeSignVaultApp.src.WebhookEvents
                         LogManager.GetLogger(typeof(AgreementEventHandler))?.Log(MFiles.VAF.Configuration.Logging.LogLevel.Error, $"Increasing agreement usage failed.");
                 }
             }
-            catch (Exception ErrorMessage)
+            catch (Exception ex)
             {
-                LogManager.GetLogger(typeof(AgreementEventHandler))?.Log(MFiles.VAF.Configuration.Logging.LogLevel.Error, $"Couldn't get a sent agreement report for the subscription {configuration.AdobeOEMConfiguration.MFilesSubscriptionId}.'\n\n'{ErrorMessage}");
+                LogManager.GetLogger(typeof(AgreementEventHandler))?.Log(MFiles.VAF.Configuration.Logging.LogLevel.Error, $"Couldn't get a sent agreement report for the subscription {configuration.AdobeOEMConfiguration.MFilesSubscriptionId}.'\n\n'{ex}");
             }
         }
     }

@@ -213,15 +213,15 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 				{
 					// Get the latest signed events from all signees
 					PropertyValue pvSignerSigned = null;
-					PropertyValue pvSignerSignedWFCol = null;
+					PropertyValue pvSignerDeclined = null;
 					PropertyValue pvPendingSigners = null;
-					Dictionary<int, List<Tuple<int, DateTime, string>>> dict = new Dictionary<int, List<Tuple<int, DateTime, string>>>();
-					List<Tuple<string, DateTime, string>> dictNoID = new List<Tuple<string, DateTime, string>>();
-					IO.Swagger.model.agreements.AgreementEventList al = null;
+					Dictionary<int, List<Tuple<int, DateTime, string>>> newSignersSignedInfo = new Dictionary<int, List<Tuple<int, DateTime, string>>>();
+					List<Tuple<string, DateTime, string>> newAddedSignersSignedInfo = new List<Tuple<string, DateTime, string>>();
+					IO.Swagger.model.agreements.AgreementEventList agreementEvents = null;
 
 					try
 					{
-						vaultApplication.MFAdobeSign.signerSigningStatus(apiInstanceAgreements, authorization, ref al, mfilesAgreement);
+						vaultApplication.MFAdobeSign.signerSigningStatus(apiInstanceAgreements, authorization, ref agreementEvents, mfilesAgreement);
 					}
 					catch (Exception ex)
 					{
@@ -233,65 +233,65 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 
 					if (vaultApplication.allNewSignersSignedObjectsInfo.ContainsKey(objectVersionAndProperties.ObjVer.ID))
 					{
-						dict = vaultApplication.allNewSignersSignedObjectsInfo[objectVersionAndProperties.ObjVer.ID];
+						newSignersSignedInfo = vaultApplication.allNewSignersSignedObjectsInfo[objectVersionAndProperties.ObjVer.ID];
 					}
 
 					if (vaultApplication.allNewAddedSignersSignedInfo.ContainsKey(objectVersionAndProperties.ObjVer.ID))
 					{
-						dictNoID = vaultApplication.allNewAddedSignersSignedInfo[objectVersionAndProperties.ObjVer.ID];
+						newAddedSignersSignedInfo = vaultApplication.allNewAddedSignersSignedInfo[objectVersionAndProperties.ObjVer.ID];
 					}
 
-					int stateId = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetWorkflowState(objectVersionAndProperties.ObjVer).Workflow.Value.GetLookupID();
+					int workflowId = objectVersionAndProperties.Vault.ObjectPropertyOperations.GetWorkflowState(objectVersionAndProperties.ObjVer).Workflow.Value.GetLookupID();
 
-					Dictionary<int, int[]> trackSigningProcessProperties = vaultApplication.trackSigningProcessPropertiesDict.ContainsKey(stateId) ? vaultApplication.trackSigningProcessPropertiesDict[stateId] : new Dictionary<int, int[]>();
+					Dictionary<int, int[]> trackSigningProcessProperties = vaultApplication.trackSigningProcessPropertiesDict.ContainsKey(workflowId) ? vaultApplication.trackSigningProcessPropertiesDict[workflowId] : new Dictionary<int, int[]>();
 
-					if (dict.Count != 0 || dictNoID.Count != 0)
+					if (newSignersSignedInfo.Count != 0 || newAddedSignersSignedInfo.Count != 0)
 					{
 						// Write the timestamps on a human-readable montage
 						System.Text.StringBuilder tSMontage = new System.Text.StringBuilder(AdobeSignVaultApp.Helper.GetValue(objectVersionAndProperties.Properties, config.AdvancedPropConf.MF_PD_AdobeSign_Signing_Timestamp_Details, ""));
 						SortedList<DateTime, string> timeStampMontageList = new SortedList<DateTime, string>(Comparer<DateTime>.Create((a, b) => a <= b ? -1 : 1)); // keeps signers with the same timestamp
-						foreach (var signeesLookup in dict)
+						foreach (var signeesLookup in newSignersSignedInfo)
 						{
 							if (signeesLookup.Key != -1)
 							{
 								pvSignerSigned = objectVersionAndProperties.Properties.SearchForPropertyEx(trackSigningProcessProperties[signeesLookup.Key][1], true);
 								pvPendingSigners = objectVersionAndProperties.Properties.SearchForPropertyEx(trackSigningProcessProperties[signeesLookup.Key][0], true);
-								pvSignerSignedWFCol = new PropertyValue();
-								pvSignerSignedWFCol.PropertyDef = trackSigningProcessProperties[signeesLookup.Key][2];
+								pvSignerDeclined = new PropertyValue();
+								pvSignerDeclined.PropertyDef = trackSigningProcessProperties[signeesLookup.Key][2];
 							}
 
-							Lookups l = new Lookups();
-							Lookups li = new Lookups();
-							Lookups lip = new Lookups();
+							Lookups signedLookups = new Lookups();
+							Lookups pendingLookups = new Lookups();
+							Lookups previousPendingLookups = new Lookups();
 							if (pvSignerSigned != null && pvPendingSigners != null)
 							{
-								l = pvSignerSigned.TypedValue.GetValueAsLookups();
-								li = pvPendingSigners.TypedValue.GetValueAsLookups();
-								lip = pvPendingSigners.TypedValue.GetValueAsLookups();
+								signedLookups = pvSignerSigned.TypedValue.GetValueAsLookups();
+								pendingLookups = pvPendingSigners.TypedValue.GetValueAsLookups();
+								previousPendingLookups = pvPendingSigners.TypedValue.GetValueAsLookups();
 							}
-							Lookups newCompleted = new Lookups();
-							foreach (Lookup signerPendingLookup in lip)
+							Lookups declinedLookups = new Lookups();
+							foreach (Lookup signerPendingLookup in previousPendingLookups)
 							{
 								if (signeesLookup.Value.Any(m => m.Item1 == signerPendingLookup.Item))
 								{
 									if (MFAdobeSign.CompletedBySigner(signeesLookup.Value.Find(m => m.Item1 == signerPendingLookup.Item).Item3))
 									{
-										if (l.GetLookupIndexByItem(signerPendingLookup.Item) == -1)
+										if (signedLookups.GetLookupIndexByItem(signerPendingLookup.Item) == -1)
 										{
-											l.Add(-1, signerPendingLookup);
+											signedLookups.Add(-1, signerPendingLookup);
 										}
-										li.Remove(li.GetLookupIndexByItem(signerPendingLookup.Item));
+										pendingLookups.Remove(pendingLookups.GetLookupIndexByItem(signerPendingLookup.Item));
 										DateTime timeST = signeesLookup.Value.Find(m => m.Item1 == signerPendingLookup.Item).Item2.ToUniversalTime();
 										timeStampMontageList.Add(timeST, signerPendingLookup.DisplayValue + ": " + timeST.ToString() + " UTC\n");
 
 									}
 									else if (MFAdobeSign.FailedBySigner(signeesLookup.Value.Find(m => m.Item1 == signerPendingLookup.Item).Item3))
 									{
-										if (newCompleted.GetLookupIndexByItem(signerPendingLookup.Item) == -1)
+										if (declinedLookups.GetLookupIndexByItem(signerPendingLookup.Item) == -1)
 										{
-											newCompleted.Add(-1, signerPendingLookup);
+											declinedLookups.Add(-1, signerPendingLookup);
 										}
-										li.Remove(li.GetLookupIndexByItem(signerPendingLookup.Item));
+										pendingLookups.Remove(pendingLookups.GetLookupIndexByItem(signerPendingLookup.Item));
 										DateTime timeST = signeesLookup.Value.Find(m => m.Item1 == signerPendingLookup.Item).Item2.ToUniversalTime();
 										timeStampMontageList.Add(timeST, signerPendingLookup.DisplayValue + ": " + timeST.ToString() + " UTC\n");
 									}
@@ -299,25 +299,25 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 							}
 							if (pvSignerSigned != null && pvPendingSigners != null)
 							{
-								pvSignerSigned.TypedValue.SetValueToMultiSelectLookup(l);
-								pvPendingSigners.TypedValue.SetValueToMultiSelectLookup(li);
+								pvSignerSigned.TypedValue.SetValueToMultiSelectLookup(signedLookups);
+								pvPendingSigners.TypedValue.SetValueToMultiSelectLookup(pendingLookups);
 								newProperties.Add(i++, pvSignerSigned);
 								newProperties.Add(i++, pvPendingSigners);
 							}
-							if (pvSignerSignedWFCol != null && newCompleted.Count > 0)
+							if (pvSignerDeclined != null && declinedLookups.Count > 0)
 							{
-								pvSignerSignedWFCol.TypedValue.SetValueToMultiSelectLookup(newCompleted);
-								newProperties.Add(i++, pvSignerSignedWFCol);
+								pvSignerDeclined.TypedValue.SetValueToMultiSelectLookup(declinedLookups);
+								newProperties.Add(i++, pvSignerDeclined);
 							}
 						}
-						foreach (Tuple<string, DateTime, string> got in dictNoID)
+						foreach (Tuple<string, DateTime, string> addedSigner in newAddedSignersSignedInfo)
 						{
-							DateTime timeST = got.Item2.ToUniversalTime();
-							timeStampMontageList.Add(timeST, got.Item1 + ": " + timeST.ToString() + " UTC\n");
+							DateTime timeST = addedSigner.Item2.ToUniversalTime();
+							timeStampMontageList.Add(timeST, addedSigner.Item1 + ": " + timeST.ToString() + " UTC\n");
 						}
-						foreach (var helper in timeStampMontageList)
+						foreach (var timestampEntry in timeStampMontageList)
 						{
-							tSMontage.Append(helper.Value);
+							tSMontage.Append(timestampEntry.Value);
 						}
 						if (AdobeSignVaultApp.Helper.CheckPropertyValue(config.AdvancedPropConf.MF_PD_AdobeSign_Signing_Timestamp_Details) && tSMontage.ToString() != "")
 						{
@@ -338,14 +338,14 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 
 					if (wfID != config.AdobeSign_Workflow_Conf[0].MF_WF_AdobeSign.ID)
 					{
-						for (int i1 = 1; i1 < vaultApplication.allWorkflowIDs.Count; i1++)
+						for (int workflowIndex = 1; workflowIndex < vaultApplication.allWorkflowIDs.Count; workflowIndex++)
 						{
-							if (wfID == vaultApplication.allWorkflowIDs[i1])
+							if (wfID == vaultApplication.allWorkflowIDs[workflowIndex])
 							{
-								wfSentForSigningStateId = config.AdobeSign_Workflow_Conf[i1].MF_ST_AdobeSign_SentForSigning.ID;
-								wfSignedStateId = config.AdobeSign_Workflow_Conf[i1].MF_ST_AdobeSign_Signed.ID;
-								wfUnsignedStateId = config.AdobeSign_Workflow_Conf[i1].MF_ST_AdobeSign_Unsigned.ID;
-								wfCanceledStateId = config.AdobeSign_Workflow_Conf[i1].MF_ST_AdobeSign_Canceled.ID;
+								wfSentForSigningStateId = config.AdobeSign_Workflow_Conf[workflowIndex].MF_ST_AdobeSign_SentForSigning.ID;
+								wfSignedStateId = config.AdobeSign_Workflow_Conf[workflowIndex].MF_ST_AdobeSign_Signed.ID;
+								wfUnsignedStateId = config.AdobeSign_Workflow_Conf[workflowIndex].MF_ST_AdobeSign_Unsigned.ID;
+								wfCanceledStateId = config.AdobeSign_Workflow_Conf[workflowIndex].MF_ST_AdobeSign_Canceled.ID;
 								break;
 							}
 						}
