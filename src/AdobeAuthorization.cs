@@ -23,10 +23,8 @@ namespace AdobeSignVaultApp
     {
         public static string GetEmailForCurrentUser(EventHandlerEnvironment env, string authorization, string apiAccessPoint)
         {
-            string returnValue;
-
             // Get information about a user.
-            returnValue = null;
+            string returnValue = null;
             try
             {
                 LoginAccount currentUser = env.Vault.LoginAccountOperations.GetLoginAccount(env.CurrentUserSessionInfo.AccountName);
@@ -78,8 +76,7 @@ namespace AdobeSignVaultApp
 
         public static string GetAuthorization(AdobeTokens adobeTokens, VaultApplication vaultApplication)
         {
-            AdobeTokens validTokens = null;
-            validTokens = GetTokens(adobeTokens, vaultApplication);
+            AdobeTokens validTokens = GetTokens(adobeTokens, vaultApplication);
 
             string returnValue = validTokens?.GetBearerToken();
             if (!string.IsNullOrWhiteSpace(returnValue))

@@ -4,7 +4,6 @@ using MFilesAPI;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace AdobeSignVaultApp
 {
@@ -123,14 +122,14 @@ namespace AdobeSignVaultApp
                             vault.ObjectPropertyOperations.GetProperty(objVer, (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle).TypedValue.DisplayValue,
                             objVer.ID, sDoc.Name);
 
-                        Logger?.Log(LogLevel.Warn, FormattableStringFactory.Create("{0}", message));
+                        Logger?.Log(LogLevel.Warn, $"{message}");
                     }
                     else
                     {
                         string message = string.Format("Document (ID {0}) has no file ID to GUID mapping available  for file (ID {1}), fall back to uploading file using ID.\n\n",
                             objVer.ID, sDoc.FileID);
 
-                        Logger?.Log(LogLevel.Warn, FormattableStringFactory.Create("{0}", message));
+                        Logger?.Log(LogLevel.Warn, $"{message}");
                     }
 
 
@@ -225,7 +224,7 @@ namespace AdobeSignVaultApp
                     else
                     {
                         vault.ObjectFileOperations.AddFile(objVer, sDoc.Name, sDoc.Extension, sDoc.FilePath);
-                        Logger.Log(LogLevel.Info, FormattableStringFactory.Create("Could not resolve ID  of document (ID {0}). A new file with original name was uploaded to M-Files.", objVer.ID));
+                        Logger.Log(LogLevel.Info, $"Could not resolve ID  of document (ID {objVer.ID}). A new file with original name was uploaded to M-Files.");
                     }
                 }
             }
@@ -266,7 +265,7 @@ namespace AdobeSignVaultApp
             catch (Exception) { throw; }
 
             string msg = $"Agreement documents: {(documents is null ? "No documents." : documents.ToJson())}";
-            Logger?.Log(LogLevel.Info, FormattableStringFactory.Create("{0}", msg));
+            Logger?.Log(LogLevel.Info, $"{msg}");
 
             // Use the combined document if the property is set on the agreement object.
             bool combinedDocument = mfilesAgreement?.ObjectVersionAndProperties?.Properties?.GetProperty(102) != null;

@@ -589,9 +589,8 @@ namespace AdobeSignVaultApp
             // Check if Adobe service authentication did not work
             if (!string.IsNullOrWhiteSpace(AuthenticationError))
             {
-                string err = AuthenticationError;
+                errorMessage = AuthenticationError;
                 AuthenticationError = "";
-                errorMessage = err;
                 return false;
             }
 

@@ -60,7 +60,7 @@ namespace AdobeSignVaultApp.src.Helper
         public Dictionary<string, string> GetBaseUris(string authorization, out string errorMsg)
         {
             Dictionary<string, string> settings = new Dictionary<string, string>();
-            string errorMessage = "";
+            errorMsg = "";
 
             try
             {
@@ -82,10 +82,9 @@ namespace AdobeSignVaultApp.src.Helper
                 settings = new Dictionary<string, string>();
                 settings.Add(SettingNames.ApiAccessPoint.ToString(), "");
                 settings.Add(SettingNames.WebAccessPoint.ToString(), "");
-                errorMessage = ex.Message;
+                errorMsg = ex.Message;
             }
 
-            errorMsg = errorMessage;
             return settings;
         }
 

@@ -77,7 +77,7 @@ namespace AdobeSignVaultApp.src.WebhookEvents
 		{
 			PropertyValue propertyValue = null;
 
-			bool success = objVerProps?.Properties?.TryGetProperty(vaultApplication.CurrentConfiguration().MF_PD_AdobeSign_Status, out propertyValue) ?? false;
+			objVerProps?.Properties?.TryGetProperty(vaultApplication.CurrentConfiguration().MF_PD_AdobeSign_Status, out propertyValue);
 
 			if (propertyValue == null)
 			{
