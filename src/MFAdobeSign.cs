@@ -118,8 +118,7 @@ namespace AdobeSignVaultApp
                 var allowedDocumentIDList = mfDocs.MFDocs.Select(d => d.FileID).Except(restrictedDocumentIDList).ToList();
 
                 // Get participantSetsInfo with fileInfos
-                List<ParticipantSetInfo> participantSetsInfo = new List<ParticipantSetInfo>();
-                participantSetsInfo = mfSigners.ToAdobeSignSigners(mfDocs, null, allowedDocumentIDList, restrictedDocumentIDList, allowedSignerGroupPropertyIDs, editing);
+                List<ParticipantSetInfo> participantSetsInfo = mfSigners.ToAdobeSignSigners(mfDocs, null, allowedDocumentIDList, restrictedDocumentIDList, allowedSignerGroupPropertyIDs, editing);
 
                 List<IO.Swagger.model.agreements.FileInfo> files = new List<IO.Swagger.model.agreements.FileInfo>();
                 foreach (MFAdobeSignDocument doc in mfDocs.MFDocs)

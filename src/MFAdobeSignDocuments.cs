@@ -185,8 +185,7 @@ namespace AdobeSignVaultApp
                         // Existing file(s) from MFiles
                         foreach (ObjectFile mFile in objectFiles)
                         {
-                            int fileID = mFile.ID;
-                            if (fileID.ToString() == sDoc.FileID)
+                            if (mFile.ID.ToString() == sDoc.FileID)
                             {
                                 fileReplaced = true;
                                 vault.ObjectFileOperations.UploadFile(mFile.ID, mFile.FileVer.Version, sDoc.FilePath);

@@ -869,8 +869,7 @@ namespace AdobeSignVaultApp
 
             try
             {
-                AdobeTokens authTokens = JsonConvert.DeserializeObject<AdobeTokens>(httpClient.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
-                this.AdobeTokens = authTokens;
+                this.AdobeTokens = JsonConvert.DeserializeObject<AdobeTokens>(httpClient.SendAsync(request).Result.Content.ReadAsStringAsync().Result);
 
                 // Replace braces from {Application Guid}
                 string appGuid = MFiles.VAF.Common.ApplicationDefinition.Guid.ToString();
